@@ -110,7 +110,7 @@ namespace Showdown31
             ShowBack();
         }
 
-        public void ShowCard(Card card, bool interactable, Action<Card> clicked = null)
+        public void ShowCard(Card card, bool interactable = false, Action<Card> clicked = null)
         {
             _mode = VisualMode.Front;
             _card = card;

@@ -160,6 +160,17 @@ namespace Showdown31
         }
 
         /// <summary>
+        /// No scene holds the app, so it creates itself after the first scene loads, unless one
+        /// already exists.
+        /// </summary>
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
+        private static void Create()
+        {
+            if (FindAnyObjectByType<ShowdownApp>() != null) return;
+            new GameObject("31 SHOWDOWN - App").AddComponent<ShowdownApp>();
+        }
+
+        /// <summary>
         /// Only the first instance survives, and later copies destroy themselves. DontDestroyOnLoad
         /// keeps the UI and its state across scene loads.
         /// </summary>

@@ -659,7 +659,7 @@ namespace Showdown31 {
     /// motion finishes. The flag blocks other animations and repeated actions until the request
     /// routine returns.
     /// </summary>
-    private IEnumerator SendAnimatedAction(string action, string card, CardView sourceView) {
+    private IEnumerator SendAnimatedAction(string action, string card = null, CardView sourceView = null) {
       // Returns without sending anything while busy or animating, so a second click during a move
       // is dropped.
       if (_busy || _matchActionAnimating || _room == null || _room.game == null) {

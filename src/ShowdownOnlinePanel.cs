@@ -181,7 +181,6 @@ namespace Showdown31
         private bool _hasSuccessfulBrowse;
         private int _browseFailureCount;
         private float _nextBrowseAllowedRealtime;
-        private string _lastBrowseAccessToken;
 
         /// <summary>
         /// Returns an empty string rather than null when no room is active, so callers can compare
@@ -372,7 +371,7 @@ namespace Showdown31
         /// </summary>
         private GameObject BuildSignedOut()
         {
-            RectTransform panel = CreateCentredPanel("Online Sign In Required", new Vector2(860f, 500f));
+            RectTransform panel = CreateCentredPanel("Online Sign In Required", new Vector2(860f, 500f)).rectTransform;
 
             Text title = UIFactory.CreateText(panel, "Title", "PLAY ONLINE", 46, Color.white,
                 TextAnchor.UpperCenter, FontStyle.Bold);
