@@ -170,7 +170,7 @@ namespace Showdown31
         public uint SteamAppId=0;
         public bool SteamServerEnabled=false;
         public static bool IsQa => QaEndpoint()!=null;
-        private static string QaEndpoint() => null;
+        private static string QaEndpoint() => string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("SHOWDOWN31_API_URL"))?null:Environment.GetEnvironmentVariable("SHOWDOWN31_API_URL").Trim().TrimEnd('/');
         public string NormalizedApiBaseUrl {
             get { string qa=QaEndpoint(); return qa!=null?qa:NormalizeHttpsEndpoint(ProductionUrl); }
         }

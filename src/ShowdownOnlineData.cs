@@ -22,6 +22,14 @@ namespace Showdown31
         public bool allow_spectators; public bool show_teammate_cards; public bool is_ranked; public bool is_host;
         public OnlineRoomMember[] members;
         public OnlineGameState game;
+        /// <summary>The recent in-room chat, oldest first.</summary>
+        public OnlineChatMessage[] chat_messages;
+    }
+
+    /// <summary>One in-room chat line; id rises per room and sent_at is Unix seconds.</summary>
+    [Serializable] public sealed class OnlineChatMessage
+    {
+        public int id; public string member_id; public string display_name; public string text; public long sent_at;
     }
 
     [Serializable] public sealed class OnlineRoomSummary
@@ -124,6 +132,7 @@ namespace Showdown31
         public bool allow_spectators; public bool show_teammate_cards;
     }
     [Serializable] public sealed class OnlineActionRequest { public string code; public string action; public string card; }
+    [Serializable] public sealed class OnlineChatRequest { public string code; public string text; }
     [Serializable] public sealed class OnlineTeamExchangeRequest
     {
         public string code; public string mode; public string card; public string target_member_id; public int target_card_index;
