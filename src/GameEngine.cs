@@ -21,18 +21,29 @@ namespace Showdown31
 
     public sealed class PlayerState
     {
-        internal PlayerState(int id, string name, bool isBot, int lives)
+        internal PlayerState(int id, string name, bool isBot, int lives, int teamId)
         {
             Id = id;
             Name = name;
             IsBot = isBot;
             Lives = lives;
+            TeamId = teamId;
         }
 
         public int Id { get; }
         public string Name { get; }
         public bool IsBot { get; }
         public int Lives { get; internal set; }
+
+        /// <summary>
+        /// 0 without teams; teams count from 1.
+        /// </summary>
+        public int TeamId { get; }
+
+        /// <summary>
+        /// The once-per-round card trade with a teammate has been used.
+        /// </summary>
+        public bool TeamTradeUsed { get; internal set; }
 
         /// <summary>
         /// The last life is played on honor; losing it eliminates the player.
@@ -71,20 +82,22 @@ namespace Showdown31
         public ICollection<int> LifeLosers { get; } = new List<int>();
 
         /// <summary>
-        /// The player who made 31, or the highest totals that lost no life.
+        /// The player who made 31 (with teams, their team), or the highest totals that lost no life.
         /// </summary>
         public ICollection<int> Winners { get; } = new List<int>();
         public bool EndedByThirtyOne { get; internal set; }
     }
 
     /// <summary>
-    /// The offline rules of 31. Player ids are seat indexes in the order players were added. Each
-    /// round: the dealer deals 3 cards to every active player and turns one card face up; play
-    /// starts left of the dealer. A turn is a knock, or a draw (deck or face-up card) followed by a
-    /// discard. Finishing a turn with 31 ends the round and every other active player loses a life.
-    /// After a knock every other active player gets one final turn, then the lowest total loses a
-    /// life (ties all lose). Illegal moves throw InvalidOperationException with a message for the
-    /// player.
+    /// The rules of 31, played offline and by the online server. Player ids are seat indexes in the
+    /// order players were added. Each round: the dealer deals 3 cards to every active player and
+    /// turns one card face up; play starts left of the dealer. A turn is a knock, or a draw (deck or
+    /// face-up card) followed by a discard. Finishing a turn with 31 ends the round and every other
+    /// active player loses a life. After a knock every other active player gets one final turn,
+    /// then the lowest total loses a life (ties all lose). With teams, a 31 costs every player
+    /// outside the maker's team a life, and after a knock every member of the team with the lowest
+    /// combined total loses one; once a round, the player to discard may swap a card with a
+    /// teammate. Illegal moves throw InvalidOperationException with a message for the player.
     /// </summary>
     public sealed class GameEngine
     {
@@ -119,14 +132,14 @@ namespace Showdown31
         /// </summary>
         public RoundResult LastRoundResult { get; private set; }
 
-        public void AddPlayer(string name, bool isBot, int lives)
+        public void AddPlayer(string name, bool isBot, int lives, int teamId = 0)
         {
             if (Dealer != null)
             {
                 throw new InvalidOperationException("Players can only join before the match starts.");
             }
 
-            Players.Add(new PlayerState(Players.Count, name, isBot, lives));
+            Players.Add(new PlayerState(Players.Count, name, isBot, lives, teamId));
         }
 
         /// <summary>
@@ -176,6 +189,7 @@ namespace Showdown31
             foreach (PlayerState player in Players)
             {
                 player.Hand.Clear();
+                player.TeamTradeUsed = false;
             }
 
             PlayerState first = NextActive(Dealer);
@@ -290,6 +304,40 @@ namespace Showdown31
             Stage = TurnStage.DrawOrKnock;
         }
 
+        /// <summary>
+        /// In the discard stage, swaps one of the player's cards with the card at the given index
+        /// of an active teammate's hand. Once per player and round.
+        /// </summary>
+        public void TradeWithTeammate(int playerId, Card card, int teammateId, int teammateCardIndex)
+        {
+            PlayerState player = RequireTurn(playerId, TurnStage.Discard);
+            if (player.TeamTradeUsed)
+            {
+                throw new InvalidOperationException("You already traded with a teammate this round.");
+            }
+
+            PlayerState teammate = teammateId >= 0 && teammateId < Players.Count ? Players[teammateId] : null;
+            if (teammate == null || teammate == player || player.TeamId <= 0 || teammate.TeamId != player.TeamId || !teammate.IsActive)
+            {
+                throw new InvalidOperationException("Choose an active teammate.");
+            }
+
+            int own = player.Hand.IndexOf(card);
+            if (own < 0)
+            {
+                throw new InvalidOperationException("That card is not in your hand.");
+            }
+
+            if (teammateCardIndex < 0 || teammateCardIndex >= teammate.Hand.Count)
+            {
+                throw new InvalidOperationException("Choose one of your teammate's cards.");
+            }
+
+            player.Hand[own] = teammate.Hand[teammateCardIndex];
+            teammate.Hand[teammateCardIndex] = card;
+            player.TeamTradeUsed = true;
+        }
+
         private PlayerState RequireTurn(int playerId, TurnStage stage)
         {
             if (Phase != GamePhase.Playing && Phase != GamePhase.FinalTurns)
@@ -346,21 +394,25 @@ namespace Showdown31
                 EndedByThirtyOne = thirtyOne != null
             };
 
+            bool teams = active.Any(player => player.TeamId > 0);
             if (thirtyOne != null)
             {
-                result.Winners.Add(thirtyOne.Id);
-                foreach (PlayerState player in active.Where(player => player != thirtyOne))
+                foreach (PlayerState player in active)
                 {
-                    result.LifeLosers.Add(player.Id);
+                    bool sameSide = player == thirtyOne || (teams && player.TeamId == thirtyOne.TeamId);
+                    (sameSide ? result.Winners : result.LifeLosers).Add(player.Id);
                 }
             }
             else
             {
-                int lowest = active.Min(player => player.Score.Value);
-                int highest = active.Max(player => player.Score.Value);
+                // Each player counts their own total, or with teams their team's combined total.
+                Dictionary<int, int> teamTotals = active.GroupBy(player => player.TeamId).ToDictionary(team => team.Key, team => team.Sum(player => player.Score.Value));
+                Func<PlayerState, int> total = player => teams ? teamTotals[player.TeamId] : player.Score.Value;
+                int lowest = active.Min(total);
+                int highest = active.Max(total);
                 foreach (PlayerState player in active)
                 {
-                    int value = player.Score.Value;
+                    int value = total(player);
                     if (value == lowest)
                     {
                         result.LifeLosers.Add(player.Id);
@@ -398,11 +450,12 @@ namespace Showdown31
             Stage = TurnStage.DrawOrKnock;
 
             List<PlayerState> remaining = Players.Where(player => player.IsActive).ToList();
-            if (remaining.Count <= 1)
+            if (remaining.Count <= 1 || (teams && remaining.Select(player => player.TeamId).Distinct().Count() == 1))
             {
-                // Nobody wins when the last players are eliminated together.
+                // Nobody wins when the last players are eliminated together. A team that wins
+                // with several players left has no single winner.
                 Phase = GamePhase.MatchOver;
-                MatchWinner = remaining.FirstOrDefault();
+                MatchWinner = remaining.Count == 1 ? remaining[0] : null;
                 return;
             }
 

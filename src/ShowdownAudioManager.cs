@@ -111,7 +111,7 @@ namespace Showdown31
                 if (clip != null && !_sfxClips.ContainsKey(clip.name)) _sfxClips.Add(clip.name, clip);
             }
 
-            if (_musicSource.clip != null && !_musicClips.Contains(_musicSource.clip))
+            if (_musicSource.clip != null && !_musicClips.Any(IsCurrentTrack))
             {
                 _musicSource.Stop();
                 _musicSource.clip = null;
@@ -129,7 +129,7 @@ namespace Showdown31
             _hasContext = true;
             AudioClip[] tracks = TracksFor(context);
             if (tracks.Length == 0) return;
-            if (_musicSource.isPlaying && tracks.Contains(_musicSource.clip)) return;
+            if (_musicSource.isPlaying && tracks.Any(IsCurrentTrack)) return;
             PlayTrack(tracks[0]);
         }
 
@@ -137,7 +137,7 @@ namespace Showdown31
         public void SkipTrack(int step)
         {
             if (_musicClips.Length == 0) return;
-            int index = Array.IndexOf(_musicClips, _musicSource.clip);
+            int index = Array.FindIndex(_musicClips, IsCurrentTrack);
             int next = index < 0 ? 0 : ((index + step) % _musicClips.Length + _musicClips.Length) % _musicClips.Length;
             PlayTrack(_musicClips[next]);
         }
@@ -161,6 +161,12 @@ namespace Showdown31
             string tag = context.ToString();
             AudioClip[] named = _musicClips.Where(clip => clip.name.IndexOf(tag, StringComparison.OrdinalIgnoreCase) >= 0).ToArray();
             return named.Length > 0 ? named : _musicClips;
+        }
+
+        /// <summary>Tracks match by name, so a reloaded library keeps the track that plays.</summary>
+        private bool IsCurrentTrack(AudioClip clip)
+        {
+            return _musicSource.clip != null && clip.name == _musicSource.clip.name;
         }
 
         private void PlayTrack(AudioClip clip)

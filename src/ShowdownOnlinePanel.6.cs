@@ -253,6 +253,7 @@ public sealed partial class ShowdownOnlinePanel : MonoBehaviour
         else
         {
             SetBusy(false, result.ErrorMessage);
+            if (_browserSummary != null) _browserSummary.text = (result.ErrorMessage ?? string.Empty).ToUpperInvariant();
         }
     }
 

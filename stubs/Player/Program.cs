@@ -14,6 +14,8 @@ namespace Player
     {
         private const double FrameSeconds = 1.0 / 60.0;
         private const double SettleSeconds = 0.3;
+        private const int SettleFrames = 5;
+        private const int StartFrames = 10;
 
         private const string Help =
             "Commands:\n"
@@ -34,7 +36,9 @@ namespace Player
             Console.OutputEncoding = Encoding.UTF8;
             EngineHost.Boot(typeof(Showdown31.ShowdownApp).Assembly);
             _lastFrame = Clock.Elapsed.TotalSeconds;
-            RunFor(0.5);
+            // The first frames are slow (code is compiled as it first runs), so the start-up runs a number
+            // of frames besides the time, letting the game reach its first screen before any command.
+            RunFor(0.5, StartFrames);
             Show();
 
             BlockingCollection<string> commands = new BlockingCollection<string>();
@@ -110,7 +114,7 @@ namespace Player
                     {
                         if (!double.TryParse(rest, NumberStyles.Float, CultureInfo.InvariantCulture, out double seconds) || seconds < 0)
                             throw new InvalidOperationException("Use: wait <seconds>");
-                        RunFor(seconds);
+                        RunFor(seconds, 1);
                         Show();
                         break;
                     }
@@ -137,7 +141,7 @@ namespace Player
 
         private static void Settle()
         {
-            RunFor(SettleSeconds);
+            RunFor(SettleSeconds, SettleFrames);
             Show();
         }
 
@@ -147,10 +151,11 @@ namespace Player
             Console.Out.Flush();
         }
 
-        private static void RunFor(double seconds)
+        /// <summary>Runs frames for the time given and at least the number of frames given.</summary>
+        private static void RunFor(double seconds, int minFrames)
         {
             double end = Clock.Elapsed.TotalSeconds + seconds;
-            while (Clock.Elapsed.TotalSeconds < end && !EngineHost.QuitRequested)
+            for (int frame = 0; (frame < minFrames || Clock.Elapsed.TotalSeconds < end) && !EngineHost.QuitRequested; frame++)
                 Tick();
         }
 

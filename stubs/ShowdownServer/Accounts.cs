@@ -21,6 +21,8 @@ namespace ShowdownServer
         public string Email;
         public bool EmailVerified;
         public string EosProductUserId;
+        /// <summary>The time of the account's last signed-in call, for presence.</summary>
+        public DateTimeOffset LastSeen;
         public int RankPoints;
         public int MatchesPlayed, MatchesWon, RoundsPlayed, PerfectThirtyOnes, Knocks, SuccessfulKnocks, TimesOnHonor, HighestScore;
         public readonly HashSet<string> ReportedMatches = new HashSet<string>();

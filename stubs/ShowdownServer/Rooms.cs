@@ -66,6 +66,8 @@ namespace ShowdownServer
         /// <summary>0 means no team yet; teams count from 1.</summary>
         public int TeamId;
         public string CardBackKey = string.Empty;
+        /// <summary>The last request of this member; a player gone quiet is dropped.</summary>
+        public DateTimeOffset LastSeen;
     }
 
     /// <summary>A player report, kept for moderators.</summary>
@@ -86,6 +88,8 @@ namespace ShowdownServer
         private static readonly string[] ReportReasons = { "cheating_boosting", "harassment", "offensive_chat", "afk_griefing", "exploit_abuse", "other" };
         private static readonly string[] BotNames = { "Ace", "Dolly", "Rusty", "Lucky", "Queenie", "Knox", "Mabel", "Duke", "Penny", "Slim" };
         private readonly Random _roomRandom = new Random();
+        /// <summary>Clients poll their room every half second; one silent this long has gone.</summary>
+        private static readonly TimeSpan MemberTimeout = TimeSpan.FromSeconds(60);
 
         /// <summary>Every open room by code.</summary>
         public Dictionary<string, Room> Rooms { get; } = new Dictionary<string, Room>(StringComparer.Ordinal);
@@ -117,6 +121,7 @@ namespace ShowdownServer
             Map("POST", "/rooms/settings", request => WithMember<OnlineSettingsRequest>(request, r => r.code, UpdateSettings));
             Map("POST", "/rooms/start", request => WithMember<OnlineStartRequest>(request, r => r.code, StartMatch));
             Map("POST", "/rooms/report", ReportPlayer);
+            OnTick(DropSilentMembers);
         }
 
         // --- Lookups for the other parts ---
@@ -196,7 +201,8 @@ namespace ShowdownServer
                 DisplayName = account.Username,
                 IsSpectator = spectator,
                 SeatIndex = spectator ? -1 : FreeSeat(room),
-                CardBackKey = cardBackKey ?? string.Empty
+                CardBackKey = cardBackKey ?? string.Empty,
+                LastSeen = Now
             };
             room.Members.Add(member);
             if (room.HostMemberId == null) room.HostMemberId = member.MemberId;
@@ -336,7 +342,12 @@ namespace ShowdownServer
             var room = FindRoom(body.code);
             if (room == null) return ServerReply.Fail(404, "room_not_found", "No room has that code.");
             // Joining a room you are already in just returns it.
-            if (FindMember(room, request.Account) != null) return ServerReply.Ok(ViewOf(room, request.Account));
+            var already = FindMember(room, request.Account);
+            if (already != null)
+            {
+                already.LastSeen = Now;
+                return ServerReply.Ok(ViewOf(room, request.Account));
+            }
             if (room.IsRanked) return ServerReply.Fail(403, "ranked_room", "Ranked tables are filled by matchmaking.");
             bool invited = !string.IsNullOrEmpty(body.invite_token) && room.InviteTokens.Contains(body.invite_token);
             if (room.PasswordRequired && !invited && body.password != room.Password)
@@ -380,6 +391,7 @@ namespace ShowdownServer
             if (room == null) return ServerReply.Fail(404, "room_not_found", "That room has closed.");
             var me = FindMember(room, request.Account);
             if (me == null) return ServerReply.Fail(403, "not_room_member", "You are no longer in that room.");
+            me.LastSeen = Now;
             var error = action(room, me, body);
             if (error != null) return error;
             // The action may have closed the room or removed the caller.
@@ -526,6 +538,13 @@ namespace ShowdownServer
             if ((body.details ?? string.Empty).Length > 500) return ServerReply.Fail(400, "details_too_long", "Details are limited to 500 characters.");
             Reports.Add(new PlayerReport { RoomCode = room.Code, ReporterAccountId = request.Account.Id, TargetMemberId = target.MemberId, TargetAccountId = target.AccountId, Reason = body.reason, Details = body.details ?? string.Empty, At = Now });
             return ServerReply.Ok(new OnlineSimpleData { done = true });
+        }
+
+        private void DropSilentMembers()
+        {
+            foreach (var room in Rooms.Values.ToList())
+                foreach (var member in room.Members.Where(member => !member.IsBot && Now - member.LastSeen > MemberTimeout).ToList())
+                    RemoveMember(room, member);
         }
 
         // --- Rules ---

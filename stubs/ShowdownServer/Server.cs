@@ -74,6 +74,7 @@ namespace ShowdownServer
             lock (Sync)
             {
                 request.Account = FindAccountByAccessToken(request.Token);
+                if (request.Account != null) request.Account.LastSeen = Now;
                 if (!_routes.TryGetValue(request.Method + " " + request.Path, out var handler))
                     return ServerReply.Fail(404, "not_found", "No such path: " + request.Method + " " + request.Path);
                 try

@@ -1,10 +1,8 @@
-// Stand-in of Unity's Application, Time, Input, Debug, Screen, SystemInfo and GUIUtility for running the game's scripts outside Unity.
+// Stand-in of Unity's Application, Time, Input, Debug, Screen and GUIUtility for running the game's scripts outside Unity.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Security.Cryptography;
-using System.Text;
 
 namespace UnityEngine
 {
@@ -55,8 +53,6 @@ namespace UnityEngine
         internal static double Elapsed;
         internal static double UnscaledElapsed;
 
-        public static float time => (float)Elapsed;
-        public static float deltaTime { get; private set; }
         public static float unscaledTime => (float)UnscaledElapsed;
         public static float unscaledDeltaTime { get; private set; }
         public static float realtimeSinceStartup => (float)_clock.Elapsed.TotalSeconds;
@@ -72,16 +68,14 @@ namespace UnityEngine
         {
             frameCount++;
             unscaledDeltaTime = deltaSeconds;
-            deltaTime = deltaSeconds * _timeScale;
             UnscaledElapsed += deltaSeconds;
-            Elapsed += deltaTime;
+            Elapsed += deltaSeconds * _timeScale;
         }
 
         internal static void Reset()
         {
             Elapsed = 0;
             UnscaledElapsed = 0;
-            deltaTime = 0f;
             unscaledDeltaTime = 0f;
             frameCount = 0;
             _timeScale = 1f;
@@ -162,12 +156,6 @@ namespace UnityEngine
         public static int height { get; private set; } = 1080;
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
 
-        public static bool fullScreen
-        {
-            get => fullScreenMode != FullScreenMode.Windowed;
-            set => fullScreenMode = value ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed;
-        }
-
         public static Resolution[] resolutions => new[]
         {
             new Resolution { width = 1280, height = 720 },
@@ -187,30 +175,7 @@ namespace UnityEngine
             fullScreenMode = fullscreenMode;
         }
 
-        public static void SetResolution(int width, int height, bool fullscreen)
-        {
-            SetResolution(width, height, fullscreen ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed);
-        }
-
         internal static void Reset() => SetResolution(1920, 1080, FullScreenMode.FullScreenWindow);
-    }
-
-    public static class SystemInfo
-    {
-        private static string _deviceUniqueIdentifier;
-
-        /// <summary>A stable hex id of this machine and user.</summary>
-        public static string deviceUniqueIdentifier
-        {
-            get
-            {
-                if (_deviceUniqueIdentifier != null) return _deviceUniqueIdentifier;
-                string machine = File.Exists("/etc/machine-id") ? File.ReadAllText("/etc/machine-id").Trim() : Environment.MachineName;
-                byte[] hash = SHA1.HashData(Encoding.UTF8.GetBytes(machine + "/" + Environment.UserName));
-                _deviceUniqueIdentifier = Convert.ToHexString(hash).ToLowerInvariant();
-                return _deviceUniqueIdentifier;
-            }
-        }
     }
 
     public static class GUIUtility

@@ -105,14 +105,8 @@ namespace UnityEngine
         ARGB32 = 5
     }
 
-    public class Texture : Object
-    {
-        public virtual int width { get; protected set; }
-        public virtual int height { get; protected set; }
-    }
-
     /// <summary>A texture of known size; pixels are kept only as far as SetPixels32 stores them, nothing is decoded or drawn.</summary>
-    public sealed class Texture2D : Texture
+    public sealed class Texture2D : Object
     {
         private Color32[] _pixels;
 
@@ -124,10 +118,10 @@ namespace UnityEngine
         {
             this.width = width;
             this.height = height;
-            format = textureFormat;
         }
 
-        public TextureFormat format { get; }
+        public int width { get; private set; }
+        public int height { get; private set; }
 
         /// <summary>Accepts a PNG and takes its width and height from the header; other data gives false.</summary>
         public bool LoadImage(byte[] data, bool markNonReadable = false)
@@ -141,8 +135,6 @@ namespace UnityEngine
         }
 
         public void SetPixels32(Color32[] colors) => _pixels = colors;
-
-        public Color32[] GetPixels32() => _pixels ?? new Color32[width * height];
 
         public void Apply()
         {
@@ -163,26 +155,16 @@ namespace UnityEngine
 
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
-        public Vector4 border { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
         {
             return Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, Vector4.zero);
         }
 
-        /// <summary>pivot is relative to the rect (0..1); the sprite keeps it in pixels, as Unity does.</summary>
+        /// <summary>Keeps the texture and rect; pivot, pixels per unit and border matter to drawing only.</summary>
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
         {
-            return new Sprite
-            {
-                texture = texture,
-                rect = rect,
-                pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height),
-                pixelsPerUnit = pixelsPerUnit,
-                border = border
-            };
+            return new Sprite { texture = texture, rect = rect };
         }
     }
 

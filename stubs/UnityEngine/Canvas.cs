@@ -1,6 +1,5 @@
 // Stand-in of Unity's canvas-side types (Canvas, CanvasGroup, CanvasRenderer, RectTransformUtility,
 // RectOffset, Font and the text enums) for running the game's scripts outside Unity. Nothing is drawn.
-using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -158,21 +157,25 @@ namespace UnityEngine
             if (rects.Length == 0)
                 return new Bounds(Vector3.zero, Vector3.zero);
             Vector3[] corners = new Vector3[4];
-            Vector3 min = new Vector3(float.MaxValue, float.MaxValue, float.MaxValue);
-            Vector3 max = new Vector3(float.MinValue, float.MinValue, float.MinValue);
+            float minX = float.MaxValue, minY = float.MaxValue, minZ = float.MaxValue;
+            float maxX = float.MinValue, maxY = float.MinValue, maxZ = float.MinValue;
             foreach (RectTransform rect in rects)
             {
                 rect.GetWorldCorners(corners);
                 foreach (Vector3 corner in corners)
                 {
                     Vector3 local = root.InverseTransformPoint(corner);
-                    min = Vector3.Min(min, local);
-                    max = Vector3.Max(max, local);
+                    minX = Mathf.Min(minX, local.x);
+                    minY = Mathf.Min(minY, local.y);
+                    minZ = Mathf.Min(minZ, local.z);
+                    maxX = Mathf.Max(maxX, local.x);
+                    maxY = Mathf.Max(maxY, local.y);
+                    maxZ = Mathf.Max(maxZ, local.z);
                 }
             }
-            Bounds bounds = new Bounds(min, Vector3.zero);
-            bounds.Encapsulate(max);
-            return bounds;
+            Vector3 min = new Vector3(minX, minY, minZ);
+            Vector3 max = new Vector3(maxX, maxY, maxZ);
+            return new Bounds((min + max) * 0.5f, max - min);
         }
 
         /// <summary>The rect's area on the screen, in pixels from the bottom left.</summary>
@@ -180,9 +183,15 @@ namespace UnityEngine
         {
             Vector3[] corners = new Vector3[4];
             rect.GetWorldCorners(corners);
-            Vector3 min = Vector3.Min(Vector3.Min(corners[0], corners[1]), Vector3.Min(corners[2], corners[3]));
-            Vector3 max = Vector3.Max(Vector3.Max(corners[0], corners[1]), Vector3.Max(corners[2], corners[3]));
-            return new Rect(min.x, min.y, max.x - min.x, max.y - min.y);
+            float minX = float.MaxValue, minY = float.MaxValue, maxX = float.MinValue, maxY = float.MinValue;
+            foreach (Vector3 corner in corners)
+            {
+                minX = Mathf.Min(minX, corner.x);
+                minY = Mathf.Min(minY, corner.y);
+                maxX = Mathf.Max(maxX, corner.x);
+                maxY = Mathf.Max(maxY, corner.y);
+            }
+            return new Rect(minX, minY, maxX - minX, maxY - minY);
         }
     }
 }

@@ -12,7 +12,6 @@ namespace UnityEngine
     public sealed class Coroutine : YieldInstruction
     {
         internal readonly MonoBehaviour Owner;
-        internal readonly IEnumerator Routine;
         /// <summary>The routine and the nested routines it yielded, innermost on top.</summary>
         internal readonly Stack<IEnumerator> Stack = new Stack<IEnumerator>();
         internal bool Finished;
@@ -24,7 +23,6 @@ namespace UnityEngine
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
             Owner = owner;
-            Routine = routine;
             Stack.Push(routine);
         }
     }
@@ -61,7 +59,5 @@ namespace UnityEngine
             get => _isDone;
             internal set => _isDone = value;
         }
-
-        public float progress => _isDone ? 1f : 0f;
     }
 }

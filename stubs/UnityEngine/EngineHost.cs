@@ -225,10 +225,7 @@ namespace UnityEngine
 
             MethodInfo method = MessageMethods(behaviour.GetType())[(int)message];
             if (method == null) return;
-            var sw = System.Diagnostics.Stopwatch.StartNew();
-            object res = Invoke(method, behaviour);
-            if (sw.ElapsedMilliseconds > 50) Console.WriteLine("SLOW " + behaviour.GetType().Name + "." + message + " " + sw.ElapsedMilliseconds);
-            if (res is IEnumerator routine && behaviour.gameObject.activeInHierarchy)
+            if (Invoke(method, behaviour) is IEnumerator routine && behaviour.gameObject.activeInHierarchy)
                 StartCoroutine(behaviour, routine);
         }
 

@@ -47,12 +47,9 @@ namespace UnityEngine.Networking
     /// <summary>Yielded in a coroutine, it waits until its request has finished.</summary>
     public sealed class UnityWebRequestAsyncOperation : AsyncOperation
     {
-        internal UnityWebRequestAsyncOperation(UnityWebRequest request)
+        internal UnityWebRequestAsyncOperation()
         {
-            webRequest = request;
         }
-
-        public UnityWebRequest webRequest { get; }
     }
 
     /// <summary>
@@ -105,11 +102,6 @@ namespace UnityEngine.Networking
         public string error { get; private set; }
         public bool isDone => _isDone;
 
-        public static UnityWebRequest Get(string uri)
-        {
-            return new UnityWebRequest(uri, "GET") { downloadHandler = new DownloadHandlerBuffer() };
-        }
-
         /// <summary>Form-style escaping: spaces become '+'.</summary>
         public static string EscapeURL(string s) => WebUtility.UrlEncode(s);
 
@@ -118,7 +110,7 @@ namespace UnityEngine.Networking
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
             if (_operation != null) throw new InvalidOperationException("UnityWebRequest has already been sent.");
-            _operation = new UnityWebRequestAsyncOperation(this);
+            _operation = new UnityWebRequestAsyncOperation();
             Task.Run(SendAsync);
             return _operation;
         }

@@ -12,8 +12,7 @@ namespace UnityEngine
 
     public enum FindObjectsSortMode
     {
-        None = 0,
-        InstanceID = 1
+        None = 0
     }
 
     /// <summary>
@@ -35,8 +34,6 @@ namespace UnityEngine
             get => _name;
             set => _name = value ?? string.Empty;
         }
-
-        public int GetInstanceID() => Id;
 
         public override string ToString() => IsNull(this) ? "null" : name + " (" + GetType().FullName + ")";
 
@@ -66,12 +63,6 @@ namespace UnityEngine
             EngineHost.ScheduleDestroy(obj);
         }
 
-        public static void DestroyImmediate(Object obj)
-        {
-            if (IsNull(obj)) return;
-            EngineHost.DestroyNow(obj);
-        }
-
         /// <summary>There are no scenes, so every object already survives.</summary>
         public static void DontDestroyOnLoad(Object target)
         {
@@ -81,17 +72,6 @@ namespace UnityEngine
         {
             T[] found = FindObjectsByType<T>(FindObjectsInactive.Exclude, FindObjectsSortMode.None);
             return found.Length > 0 ? found[0] : null;
-        }
-
-        public static T FindAnyObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object
-        {
-            T[] found = FindObjectsByType<T>(findObjectsInactive, FindObjectsSortMode.None);
-            return found.Length > 0 ? found[0] : null;
-        }
-
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
-        {
-            return FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
         }
 
         /// <summary>Live GameObjects or components of type T, in creation order.</summary>

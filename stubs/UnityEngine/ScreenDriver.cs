@@ -117,9 +117,9 @@ namespace UnityEngine
                     EventSystem.current.SetSelectedGameObject(entry.Go);
             }
             if (entry.Control is Button button)
-                button.onClick.Invoke();
+                Deliver(() => button.onClick.Invoke());
             else if (entry.Control is Toggle toggle)
-                toggle.isOn = !toggle.isOn;
+                Deliver(() => toggle.isOn = !toggle.isOn);
         }
 
         /// <summary>Selects an InputField, sets its text (onValueChanged) and ends the edit (onEndEdit).</summary>
@@ -129,22 +129,25 @@ namespace UnityEngine
             InputField input = (InputField)entry.Control;
             if (EventSystem.current != null)
                 EventSystem.current.SetSelectedGameObject(entry.Go);
-            input.text = text ?? string.Empty;
-            input.onEndEdit.Invoke(input.text);
+            Deliver(() =>
+            {
+                input.text = text ?? string.Empty;
+                input.onEndEdit.Invoke(input.text);
+            });
         }
 
         /// <summary>Sets a Slider's value (clamped; onValueChanged runs when it changes).</summary>
         public static void SetSlider(string nameOrLabel, float value)
         {
             Entry entry = Find(nameOrLabel, new[] { Kind.Slider }, "slider");
-            ((Slider)entry.Control).value = value;
+            Deliver(() => ((Slider)entry.Control).value = value);
         }
 
         /// <summary>Sets a Toggle on or off (onValueChanged runs when it changes).</summary>
         public static void SetToggle(string nameOrLabel, bool isOn)
         {
             Entry entry = Find(nameOrLabel, new[] { Kind.Toggle }, "toggle");
-            ((Toggle)entry.Control).isOn = isOn;
+            Deliver(() => ((Toggle)entry.Control).isOn = isOn);
         }
 
         /// <summary>Presses a key for the next frame: a KeyCode name, case-insensitive ("Escape", "P", "Return").</summary>
@@ -158,6 +161,19 @@ namespace UnityEngine
             if (!Enum.TryParse(name, true, out KeyCode key) || int.TryParse(name, out _))
                 throw new InvalidOperationException("No key named '" + keyName + "'.");
             EngineHost.PressKey(key);
+        }
+
+        /// <summary>Runs the game's listeners; as Unity's event system does, an exception they throw is logged.</summary>
+        private static void Deliver(Action action)
+        {
+            try
+            {
+                action();
+            }
+            catch (Exception exception)
+            {
+                Debug.LogException(exception);
+            }
         }
 
         private static Entry Find(string target, Kind[] kinds, string what)

@@ -31,7 +31,6 @@ namespace Showdown31.Tests
             game.WaitUntil(() =>
             {
                 string screen = game.Screen;
-                System.IO.File.AppendAllText("/tmp/rules/screens.txt", "=====\n" + screen);
                 if (Usable(screen, "CONTINUE"))
                 {
                     rounds++;
@@ -65,7 +64,6 @@ namespace Showdown31.Tests
             Assert.Contains("LEAVE MATCH?", game.Screen);
             game.Click("LEAVE");
             game.Click("STATS");
-            System.IO.File.AppendAllText("/tmp/rules/screens.txt", "=====STATS\n" + game.Screen);
             AssertStats(game.Screen, rounds);
 
             game.Restart();

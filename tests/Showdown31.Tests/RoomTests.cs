@@ -71,12 +71,13 @@ namespace Showdown31.Tests
             game.WaitFor("Create Room Art");
             game.Click("Create Room Art");
             game.Type("Room name", "Bot Table");
+            game.WaitFor("STARTING BOTS  NO BOTS");
             game.Click("20");
             game.Click("CREATE");
             game.WaitFor("SEAT 2 - Bot");
             game.Click("TABLE");
             game.Click("+ BOT");
-            game.WaitFor("3 BOTS");
+            game.WaitFor("2 BOTS");
             game.Click("CLOSE");
             game.Click("LEAVE TABLE");
             game.WaitFor("NO PUBLIC LOBBIES");

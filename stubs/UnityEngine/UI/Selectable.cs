@@ -187,7 +187,7 @@ namespace UnityEngine.UI
 
         public virtual float value
         {
-            get => _wholeNumbers ? (float)Math.Round(_value) : _value;
+            get => _value;
             set => Set(value, true);
         }
 
