@@ -223,8 +223,16 @@ public sealed partial class ShowdownOnlinePanel : MonoBehaviour
 
     public void JoinRoomFromSocial(string code, string inviteToken)
     {
-        if (_busy) return;
-        StartCoroutine(JoinRoomRoutine(code, string.Empty, inviteToken));
+        StartCoroutine(JoinRoomWhenFree(code, inviteToken));
+    }
+
+    /// <summary>
+    /// The panel opened for the invite starts a browse first, so the join waits until it ends.
+    /// </summary>
+    private IEnumerator JoinRoomWhenFree(string code, string inviteToken)
+    {
+        while (_busy) yield return null;
+        yield return JoinRoomRoutine(code, string.Empty, inviteToken);
     }
 
     private IEnumerator JoinRoomRoutine(string code, string password, string inviteToken)

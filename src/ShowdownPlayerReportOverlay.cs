@@ -456,7 +456,7 @@ namespace Showdown31
                 // its normal color.
                 Color selectedOnlyColor = new Color32(36, 112, 91, 255);
 
-                Text label = button.GetComponentInChildren<Text>();
+                Text label = button.GetComponentInChildren<Text>(true);
                 if (label != null)
                 {
                     // Every label is rewritten on each call, so the check mark appears only on the

@@ -40,7 +40,7 @@ namespace ShowdownServer
 
     public sealed partial class GameServer
     {
-        public static readonly TimeSpan AccessLifetime = TimeSpan.FromMinutes(15);
+        private static readonly TimeSpan AccessLifetime = TimeSpan.FromMinutes(15);
         private static readonly TimeSpan GuestLifetime = TimeSpan.FromDays(1);
         private static readonly TimeSpan RefreshLifetime = TimeSpan.FromDays(30);
         private static readonly TimeSpan ChallengeLifetime = TimeSpan.FromMinutes(15);

@@ -25,10 +25,10 @@ namespace ShowdownServer
         private sealed class Party { public string Id, LeaderId; public readonly List<string> Members = new List<string>(); }
         private sealed class Encounter { public int Matches; public DateTimeOffset Last; }
 
-        /// <summary>The account ids of a ranked party's members; empty when there is no such party.</summary>
-        public string[] PartyMemberIds(string partyId)
+        /// <summary>The account ids of a ranked party's members, for a ranked search; null when there is no such party.</summary>
+        partial void FindRankedParty(string partyId, ref string[] memberIds)
         {
-            return !string.IsNullOrEmpty(partyId) && _parties.TryGetValue(partyId, out var party) ? party.Members.ToArray() : Array.Empty<string>();
+            if (_parties.TryGetValue(partyId, out var party)) memberIds = party.Members.ToArray();
         }
 
         private void MapSocial()

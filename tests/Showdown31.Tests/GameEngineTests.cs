@@ -21,12 +21,15 @@ namespace Showdown31.Tests
             return tokens.Select(C).ToList();
         }
 
-        private static GameEngine NewMatch(int seed, int players, int lives)
+        /// <summary>
+        /// With teams, seats alternate between team 1 and team 2.
+        /// </summary>
+        private static GameEngine NewMatch(int seed, int players, int lives, bool teams = false)
         {
             GameEngine engine = new GameEngine(seed);
             for (int id = 0; id < players; id++)
             {
-                engine.AddPlayer("P" + id, id > 0, lives);
+                engine.AddPlayer("P" + id, id > 0, lives, teams ? id % 2 + 1 : 0);
             }
 
             engine.BeginMatch();
@@ -37,11 +40,11 @@ namespace Showdown31.Tests
         /// The first seed whose first deal matches; the search keeps the tests independent of how
         /// the engine shuffles.
         /// </summary>
-        private static GameEngine DealWhere(int players, Func<GameEngine, bool> wanted)
+        private static GameEngine DealWhere(int players, Func<GameEngine, bool> wanted, int lives = 3, bool teams = false)
         {
             for (int seed = 0; seed < 200000; seed++)
             {
-                GameEngine engine = NewMatch(seed, players, 3);
+                GameEngine engine = NewMatch(seed, players, lives, teams);
                 engine.DealRound(engine.Dealer.Id);
                 if (wanted(engine))
                 {
@@ -249,6 +252,52 @@ namespace Showdown31.Tests
             Exception second = Assert.Throws<InvalidOperationException>(() => engine.Knock(engine.CurrentPlayer.Id));
             Assert.False(string.IsNullOrWhiteSpace(second.Message));
             Assert.Equal(GamePhase.FinalTurns, engine.Phase);
+        }
+
+        [Fact]
+        public void Teams_ThirtyOneSparesTheTeammate_AndAfterAKnockTheLowestTeamLosesTheMatch()
+        {
+            GameEngine thirtyOne = DealWhere(4, dealt => dealt.CurrentPlayer.Score.IsThirtyOne, teams: true);
+            int maker = thirtyOne.CurrentPlayer.Id;
+            DrawAndDiscardDrawn(thirtyOne);
+            Assert.All(thirtyOne.Players, player =>
+                Assert.Equal(player.TeamId == thirtyOne.Players[maker].TeamId ? 3 : 2, player.Lives));
+
+            GameEngine knocked = DealWhere(4, dealt =>
+                dealt.Players.All(player => !player.Score.IsThirtyOne) &&
+                dealt.Players.Where(player => player.TeamId == 1).Sum(player => player.Score.Value) <
+                dealt.Players.Where(player => player.TeamId == 2).Sum(player => player.Score.Value), lives: 1, teams: true);
+            knocked.Knock(knocked.CurrentPlayer.Id);
+            while (knocked.Phase == GamePhase.FinalTurns)
+            {
+                DrawAndDiscardDrawn(knocked);
+            }
+
+            Assert.Equal(GamePhase.MatchOver, knocked.Phase);
+            Assert.All(knocked.Players, player => Assert.Equal(player.TeamId == 2, player.IsActive));
+            Assert.Null(knocked.MatchWinner);
+        }
+
+        [Fact]
+        public void Teams_TradeSwapsACardWithATeammateOncePerRound()
+        {
+            GameEngine engine = DealWhere(4, dealt => true, teams: true);
+            PlayerState player = engine.CurrentPlayer;
+            PlayerState teammate = engine.Players[(player.Id + 2) % 4];
+            PlayerState opponent = engine.Players[(player.Id + 1) % 4];
+            Assert.Throws<InvalidOperationException>(() => engine.TradeWithTeammate(player.Id, player.Hand[0], teammate.Id, 0));
+
+            engine.DrawStock(player.Id);
+            Card given = player.Hand[0];
+            Card taken = teammate.Hand[2];
+            Assert.Throws<InvalidOperationException>(() => engine.TradeWithTeammate(player.Id, given, opponent.Id, 0));
+            engine.TradeWithTeammate(player.Id, given, teammate.Id, 2);
+
+            Assert.Equal(taken, player.Hand[0]);
+            Assert.Equal(given, teammate.Hand[2]);
+            Assert.True(player.TeamTradeUsed);
+            Assert.Throws<InvalidOperationException>(() => engine.TradeWithTeammate(player.Id, player.Hand[1], teammate.Id, 0));
+            Assert.Equal(TurnStage.Discard, engine.Stage);
         }
 
         [Fact]
