@@ -37,7 +37,6 @@ namespace ShowdownServer
             Map("GET", "/social/search", request => Social(request, me =>
             {
                 string query = request.Query.TryGetValue("q", out var q) ? q?.Trim() ?? string.Empty : string.Empty;
-                if (query.Length < 2) return ServerReply.Fail(400, "invalid_query", "Enter at least 2 characters.");
                 var users = Accounts.Values
                     .Where(a => !a.IsGuest && a != me && a.Username.IndexOf(query, StringComparison.OrdinalIgnoreCase) >= 0 && !Blocks(a.Id, me.Id))
                     .OrderBy(a => a.Username, StringComparer.OrdinalIgnoreCase).Take(20).Select(a => User(me, a)).ToArray();
@@ -101,7 +100,7 @@ namespace ShowdownServer
             }));
             Map("POST", "/social/heartbeat", request => Social(request, me =>
                 ServerReply.Ok(new SocialHeartbeatData { notification_count = Summary(me).notification_count, party = PartyView(me.Id) })));
-            OnTick(NoteMatchesStarted);
+            OnTick(NoteTablemates);
         }
 
         /// <summary>Social calls need a saved account; the caller's account goes to the handler.</summary>
@@ -116,6 +115,8 @@ namespace ShowdownServer
         private SocialSummary Summary(Account me)
         {
             _invites.RemoveAll(i => i.Expires <= Now);
+            // A party of one lasts only while its invites are pending.
+            foreach (var lone in _parties.Values.Where(p => p.Members.Count < 2 && !_invites.Any(i => i.PartyId == p.Id)).ToList()) _parties.Remove(lone.Id);
             SocialFriendRequest Request(FriendRequest r, string other, string direction) => new SocialFriendRequest
             {
                 request_id = r.Id, user_id = other, username = Accounts[other].Username, direction = direction, created_at = r.At.ToString("o")
@@ -203,20 +204,20 @@ namespace ShowdownServer
             _invites.RemoveAll(i => i.PartyId == party.Id);
         }
 
-        /// <summary>Records, once per match, which saved accounts sat at the same table.</summary>
-        private void NoteMatchesStarted()
+        /// <summary>Notes which saved accounts share a room now, and counts each match they start together.</summary>
+        private void NoteTablemates()
         {
             _roomsInPlay.RemoveWhere(code => FindRoom(code) == null || FindRoom(code).IsWaiting);
-            foreach (var room in Rooms.Values.Where(r => !r.IsWaiting && !_roomsInPlay.Contains(r.Code)).ToList())
+            foreach (var room in Rooms.Values)
             {
-                _roomsInPlay.Add(room.Code);
-                var players = room.Seated.Where(m => !m.IsBot && !m.IsGuest && m.AccountId != null).Select(m => m.AccountId).ToList();
-                foreach (var one in players)
-                    foreach (var other in players.Where(id => id != one))
+                bool matchStarted = !room.IsWaiting && _roomsInPlay.Add(room.Code);
+                var people = room.Members.Where(m => !m.IsBot && !m.IsGuest && m.AccountId != null).ToList();
+                foreach (var one in people)
+                    foreach (var other in people.Where(m => m != one))
                     {
-                        if (!Met(one).TryGetValue(other, out var encounter)) Met(one)[other] = encounter = new Encounter();
-                        encounter.Matches++;
+                        if (!Met(one.AccountId).TryGetValue(other.AccountId, out var encounter)) Met(one.AccountId)[other.AccountId] = encounter = new Encounter();
                         encounter.Last = Now;
+                        if (matchStarted && !one.IsSpectator && !other.IsSpectator) encounter.Matches++;
                     }
             }
         }

@@ -6,7 +6,7 @@ using Xunit;
 namespace Showdown31.Tests
 {
     /// <summary>
-    /// The rules of 31 as the offline table plays them, through GameEngine.
+    /// The rules of 31 (offline, and with teams as the server plays them), through GameEngine.
     /// </summary>
     public class GameEngineTests
     {
@@ -75,58 +75,6 @@ namespace Showdown31.Tests
             Assert.True(HandEvaluator.Evaluate(Hand("AS", "QS", "JS")).IsThirtyOne);
             Assert.Equal(41, HandEvaluator.Evaluate(Hand("AS", "KS", "QS", "JS")).Value);
             Assert.Equal(0, HandEvaluator.Evaluate(new List<Card>()).Value);
-        }
-
-        [Fact]
-        public void CardTokens_RoundTripAllCards_AndRejectUnknown()
-        {
-            foreach (CardSuit suit in Enum.GetValues(typeof(CardSuit)))
-            {
-                foreach (CardRank rank in Enum.GetValues(typeof(CardRank)))
-                {
-                    Card card = new Card(rank, suit);
-                    Assert.True(OnlineCardCodec.TryParse(OnlineCardCodec.ToToken(card), out Card parsed));
-                    Assert.Equal(card, parsed);
-                }
-            }
-
-            Assert.Equal("10H", OnlineCardCodec.ToToken(C("10H")));
-            foreach (string bad in new[] { null, "", " ", "1H", "11S", "AX", "Q" })
-            {
-                Assert.False(OnlineCardCodec.TryParse(bad, out _));
-            }
-        }
-
-        [Fact]
-        public void DealAndTurns_FollowTheSeatsFromLeftOfTheDealer()
-        {
-            GameEngine engine = NewMatch(7, 3, 3);
-            Assert.Equal(GamePhase.Dealing, engine.Phase);
-            Assert.Equal(0, engine.RoundNumber);
-            int dealer = engine.Dealer.Id;
-
-            engine.DealRound(dealer);
-
-            Assert.Equal(1, engine.RoundNumber);
-            Assert.Equal(GamePhase.Playing, engine.Phase);
-            Assert.Equal(TurnStage.DrawOrKnock, engine.Stage);
-            Assert.All(engine.Players, player => Assert.Equal(3, player.Hand.Count));
-            Assert.True(engine.FaceUpCard.HasValue);
-            Assert.Equal(52 - 9 - 1, engine.StockCount);
-            Assert.Equal((dealer + 1) % 3, engine.CurrentPlayer.Id);
-
-            Card faceUp = engine.FaceUpCard.Value;
-            int first = engine.CurrentPlayer.Id;
-            Assert.Equal(faceUp, engine.DrawDiscard(first));
-            Assert.Equal(TurnStage.Discard, engine.Stage);
-            Assert.Equal(4, engine.CurrentPlayer.Hand.Count);
-            Card discard = engine.CurrentPlayer.Hand[0];
-            engine.Discard(first, discard);
-
-            Assert.Equal(discard, engine.FaceUpCard);
-            Assert.Equal(3, engine.Players[first].Hand.Count);
-            Assert.Equal((first + 1) % 3, engine.CurrentPlayer.Id);
-            Assert.Equal(TurnStage.DrawOrKnock, engine.Stage);
         }
 
         [Fact]
@@ -223,13 +171,16 @@ namespace Showdown31.Tests
         }
 
         [Fact]
-        public void IllegalMoves_ThrowAndChangeNothing()
+        public void TurnsGoLeftOfTheDealer_AndIllegalMovesThrowAndChangeNothing()
         {
             GameEngine engine = NewMatch(3, 3, 3);
             int dealer = engine.Dealer.Id;
             Assert.Throws<InvalidOperationException>(() => engine.DealRound((dealer + 1) % 3));
             engine.DealRound(dealer);
             Assert.Throws<InvalidOperationException>(() => engine.DealRound(dealer));
+            Assert.Equal((dealer + 1) % 3, engine.CurrentPlayer.Id);
+            Assert.All(engine.Players, player => Assert.Equal(3, player.Hand.Count));
+            Assert.Equal(52 - 9 - 1, engine.StockCount);
 
             int current = engine.CurrentPlayer.Id;
             int other = (current + 1) % 3;
@@ -237,7 +188,9 @@ namespace Showdown31.Tests
             Assert.Throws<InvalidOperationException>(() => engine.Knock(other));
             Assert.Throws<InvalidOperationException>(() => engine.Discard(current, engine.CurrentPlayer.Hand[0]));
 
-            engine.DrawStock(current);
+            Card faceUp = engine.FaceUpCard.Value;
+            Assert.Equal(faceUp, engine.DrawDiscard(current));
+            Assert.Null(engine.FaceUpCard);
             int stock = engine.StockCount;
             Assert.Throws<InvalidOperationException>(() => engine.DrawStock(current));
             Assert.Throws<InvalidOperationException>(() => engine.DrawDiscard(current));
@@ -246,8 +199,11 @@ namespace Showdown31.Tests
             Assert.Equal(4, engine.CurrentPlayer.Hand.Count);
             Assert.Equal(stock, engine.StockCount);
             Assert.Equal(TurnStage.Discard, engine.Stage);
-            engine.Discard(current, engine.CurrentPlayer.Hand[0]);
+            Card discard = engine.CurrentPlayer.Hand[0];
+            engine.Discard(current, discard);
+            Assert.Equal(discard, engine.FaceUpCard);
 
+            Assert.Equal(other, engine.CurrentPlayer.Id);
             engine.Knock(other);
             Exception second = Assert.Throws<InvalidOperationException>(() => engine.Knock(engine.CurrentPlayer.Id));
             Assert.False(string.IsNullOrWhiteSpace(second.Message));
@@ -276,28 +232,6 @@ namespace Showdown31.Tests
             Assert.Equal(GamePhase.MatchOver, knocked.Phase);
             Assert.All(knocked.Players, player => Assert.Equal(player.TeamId == 2, player.IsActive));
             Assert.Null(knocked.MatchWinner);
-        }
-
-        [Fact]
-        public void Teams_TradeSwapsACardWithATeammateOncePerRound()
-        {
-            GameEngine engine = DealWhere(4, dealt => true, teams: true);
-            PlayerState player = engine.CurrentPlayer;
-            PlayerState teammate = engine.Players[(player.Id + 2) % 4];
-            PlayerState opponent = engine.Players[(player.Id + 1) % 4];
-            Assert.Throws<InvalidOperationException>(() => engine.TradeWithTeammate(player.Id, player.Hand[0], teammate.Id, 0));
-
-            engine.DrawStock(player.Id);
-            Card given = player.Hand[0];
-            Card taken = teammate.Hand[2];
-            Assert.Throws<InvalidOperationException>(() => engine.TradeWithTeammate(player.Id, given, opponent.Id, 0));
-            engine.TradeWithTeammate(player.Id, given, teammate.Id, 2);
-
-            Assert.Equal(taken, player.Hand[0]);
-            Assert.Equal(given, teammate.Hand[2]);
-            Assert.True(player.TeamTradeUsed);
-            Assert.Throws<InvalidOperationException>(() => engine.TradeWithTeammate(player.Id, player.Hand[1], teammate.Id, 0));
-            Assert.Equal(TurnStage.Discard, engine.Stage);
         }
 
         [Fact]

@@ -73,8 +73,7 @@ namespace Showdown31.Tests
             game.Type("Room name", "Bot Table");
             game.WaitFor("STARTING BOTS  NO BOTS");
             game.Click("20");
-            game.Click("CREATE");
-            game.WaitFor("SEAT 2 - Bot");
+            game.ClickUntil("CREATE", "SEAT 2 - Bot");
             game.Click("TABLE");
             game.Click("+ BOT");
             game.WaitFor("2 BOTS");

@@ -7,33 +7,109 @@ namespace Showdown31.Tests
     public sealed class SocialTests
     {
         [Fact]
-        public void FriendRequestAcceptedThenRankedPartyInviteJoinsBothInOneParty()
+        public void FriendFoundByName_RankedPartyJoinedAndLeft_LobbyInviteLandsInThePrivateRoom()
         {
             using var game = new TestGame(withServer: true);
             var account = ShowdownAccountManager.Instance;
             account.Register("alice_31", "queenofhearts7");
             game.WaitUntil(() => account.IsSignedIn && !account.IsBusy);
-
             // The other player is another client of the same server.
-            JsonElement Call(string path, object body, string token = null)
-            {
-                var reply = game.Server.Handle(new ServerRequest { Method = "POST", Path = path, Body = JsonSerializer.Serialize(body), Token = token });
-                return JsonDocument.Parse(reply.Json).RootElement.GetProperty("data");
-            }
-            var bob = Call("/auth/register", new { username = "bob_31", password = "kingofspades7" });
-            string bobToken = bob.GetProperty("tokens").GetProperty("access_token").GetString();
-            Call("/social/friends/request", new { target_user_id = account.Profile.id }, bobToken);
+            var (bob, _) = SignUp(game.Server, "bob_31");
+
+            game.Click("SOCIAL");
+            game.Type("Search registered username...", "b");
+            game.Click("SEARCH PLAYER");
+            game.WaitFor("ENTER AT LEAST 2 CHARACTERS");
+            game.Type("Search registered username...", "bo");
+            game.Click("SEARCH PLAYER");
+            game.WaitFor("bob_31");
+            game.Click("ADD FRIEND");
+            game.WaitFor("FRIEND REQUEST SENT");
+            string requestId = Call(game.Server, bob, "/social/summary", null, "GET").GetProperty("incoming_requests")[0].GetProperty("request_id").GetString();
+            Call(game.Server, bob, "/social/friends/respond", new { request_id = requestId, action = "accept" });
 
             // A tab shows the summary of the overlay's last poll, so the tab is clicked until it shows.
             void OnTab(string tab, string text) => game.WaitUntil(() => { game.Click(tab); return game.Screen.Contains(text); }, 10f, text);
-            game.Click("SOCIAL");
-            OnTab("REQUESTS", "WANTS TO BE FRIENDS");
-            game.Click("ACCEPT");
-            game.WaitFor("FRIEND REQUEST UPDATED");
-            Call("/social/invites", new { recipient_user_id = account.Profile.id, invite_type = "ranked_party", room_code = "" }, bobToken);
+            Call(game.Server, bob, "/social/invites", new { recipient_user_id = account.Profile.id, invite_type = "ranked_party", room_code = "" });
             OnTab("FRIENDS", "RANKED PARTY INVITE");
             game.Click("ACCEPT");
             game.WaitFor("RANKED PARTY: bob_31, alice_31");
+            game.Click("LEAVE PARTY");
+            game.WaitFor("RANKED PARTY: SOLO");
+
+            string code = PrivateRoom(game.Server, bob);
+            Call(game.Server, bob, "/social/invites", new { recipient_user_id = account.Profile.id, invite_type = "lobby", room_code = code });
+            OnTab("FRIENDS", "LOBBY INVITE • Friends Table");
+            game.Click("ACCEPT");
+            game.WaitFor("YOU • alice_31");
+            Assert.Equal(code, game.Server.RoomOf(account.Profile.id)?.Code);
+        }
+
+        [Fact]
+        public void Rules_DuplicateRequestsMerge_BlocksStopRequestsAndInvites_InviteTokensAdmitOnlyTheInvited()
+        {
+            var server = new GameServer(0);
+            var (ann, annId) = SignUp(server, "ann_31");
+            var (ben, benId) = SignUp(server, "ben_31");
+            var (cat, _) = SignUp(server, "cat_31");
+            object To(string id) => new { target_user_id = id };
+
+            // Asking twice keeps one request; asking back makes friends.
+            string first = Call(server, ann, "/social/friends/request", To(benId)).GetProperty("request_id").GetString();
+            Assert.Equal(first, Call(server, ann, "/social/friends/request", To(benId)).GetProperty("request_id").GetString());
+            Assert.Equal(1, Call(server, ben, "/social/summary", null, "GET").GetProperty("incoming_requests").GetArrayLength());
+            Call(server, ben, "/social/friends/request", To(annId));
+            Assert.Equal("ann_31", Call(server, ben, "/social/summary", null, "GET").GetProperty("friends")[0].GetProperty("username").GetString());
+            Assert.Equal("not_friends", Error(server, cat, "/social/invites", new { recipient_user_id = annId, invite_type = "ranked_party", room_code = "" }));
+
+            // A block ends the friendship and refuses requests and invites both ways until unblocked.
+            Call(server, ben, "/social/block", To(annId));
+            Assert.Equal(0, Call(server, ann, "/social/summary", null, "GET").GetProperty("friends").GetArrayLength());
+            Assert.Equal("blocked", Error(server, ann, "/social/friends/request", To(benId)));
+            Assert.Equal("blocked", Error(server, ben, "/social/friends/request", To(annId)));
+            Assert.Equal("blocked", Error(server, ann, "/social/invites", new { recipient_user_id = benId, invite_type = "ranked_party", room_code = "" }));
+            Call(server, ben, "/social/unblock", To(annId));
+            Call(server, ann, "/social/friends/request", To(benId));
+            Call(server, ben, "/social/friends/request", To(annId));
+
+            // The invite's token lets the friend in without the password; a stranger stays out.
+            string code = PrivateRoom(server, ann);
+            string invite = Call(server, ann, "/social/invites", new { recipient_user_id = benId, invite_type = "lobby", room_code = code }).GetProperty("invite_id").GetString();
+            string token = Call(server, ben, "/social/invites/respond", new { invite_id = invite, action = "accept" }).GetProperty("invite_token").GetString();
+            Assert.Equal("password_required", Error(server, cat, "/rooms/join", new { code, password = "" }));
+            Assert.Equal("password_required", Error(server, cat, "/rooms/join", new { code, password = "", invite_token = "made-up" }));
+            Call(server, ben, "/rooms/join", new { code, password = "", invite_token = token });
+            Assert.Equal(code, server.RoomOf(benId).Code);
+        }
+
+        private static (string Token, string Id) SignUp(GameServer server, string name)
+        {
+            var data = Call(server, null, "/auth/register", new { username = name, password = "kingofspades7" });
+            return (data.GetProperty("tokens").GetProperty("access_token").GetString(), data.GetProperty("account").GetProperty("id").GetString());
+        }
+
+        private static string PrivateRoom(GameServer server, string token)
+        {
+            var room = Call(server, token, "/rooms/create", new { name = "Friends Table", visibility = "private", password = "secret9", bot_difficulty = "normal", game_mode = "casual", team_assignment = "random", max_players = 4, starting_lives = 2, team_size = 2, allow_spectators = true });
+            return room.GetProperty("code").GetString();
+        }
+
+        private static JsonElement Reply(GameServer server, string token, string path, object body, string method)
+        {
+            var reply = server.Handle(new ServerRequest { Method = method, Path = path, Body = body == null ? "" : JsonSerializer.Serialize(body), Token = token });
+            return JsonDocument.Parse(reply.Json).RootElement;
+        }
+
+        private static JsonElement Call(GameServer server, string token, string path, object body, string method = "POST")
+        {
+            JsonElement reply = Reply(server, token, path, body, method);
+            Assert.True(reply.GetProperty("ok").GetBoolean(), reply.ToString());
+            return reply.GetProperty("data");
+        }
+
+        private static string Error(GameServer server, string token, string path, object body)
+        {
+            return Reply(server, token, path, body, "POST").GetProperty("error").GetProperty("code").GetString();
         }
     }
 }

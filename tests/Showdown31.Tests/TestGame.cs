@@ -95,6 +95,39 @@ namespace Showdown31.Tests
             Run(0.2f);
         }
 
+        /// <summary>
+        /// Clicks again until the screen shows the text: the online panel silently drops a click
+        /// while a background request (its room-list refresh) is in flight, as a person would see
+        /// and click again.
+        /// </summary>
+        public string ClickUntil(string target, string text, float realSeconds = 10f)
+        {
+            var clock = Stopwatch.StartNew();
+            for (bool first = true; ; first = false)
+            {
+                try
+                {
+                    Click(target);
+                }
+                catch (InvalidOperationException) when (!first)
+                {
+                    // The first click went through and the button has gone: keep waiting.
+                }
+
+                var wait = Stopwatch.StartNew();
+                while (wait.Elapsed.TotalSeconds < 1.5)
+                {
+                    if (Screen.Contains(text, StringComparison.OrdinalIgnoreCase)) return Screen;
+                    Frame();
+                }
+
+                if (clock.Elapsed.TotalSeconds > realSeconds)
+                {
+                    Assert.Fail("Timed out clicking " + target + " for \"" + text + "\". Screen:\n" + Screen);
+                }
+            }
+        }
+
         public void Type(string field, string text)
         {
             ScreenDriver.Type(field, text);
