@@ -170,7 +170,15 @@ namespace Showdown31
         public uint SteamAppId=0;
         public bool SteamServerEnabled=false;
         public static bool IsQa => QaEndpoint()!=null;
-        private static string QaEndpoint() => string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("SHOWDOWN31_API_URL"))?null:Environment.GetEnvironmentVariable("SHOWDOWN31_API_URL").Trim().TrimEnd('/');
+        /// <summary>
+        /// The setting SHOWDOWN31_API_URL points the game at another server, such as a local test
+        /// server; without it the production address is used.
+        /// </summary>
+        private static string QaEndpoint()
+        {
+            string url = Environment.GetEnvironmentVariable("SHOWDOWN31_API_URL");
+            return string.IsNullOrWhiteSpace(url) ? null : url.Trim().TrimEnd('/');
+        }
         public string NormalizedApiBaseUrl {
             get { string qa=QaEndpoint(); return qa!=null?qa:NormalizeHttpsEndpoint(ProductionUrl); }
         }

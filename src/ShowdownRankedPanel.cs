@@ -293,7 +293,7 @@ namespace Showdown31
             _irpText.text = string.Equals(key, "Champion", StringComparison.OrdinalIgnoreCase)
                 ? "CHAMPION POINTS  " + profile.irp
                 : profile.irp + " / 100 IRP" + (profile.promotion_ready ? "  •  PROMOTION READY" : string.Empty);
-            _recordText.text = Upper(profile.username, string.Empty) + "  •  " + profile.matches_played + " MATCHES  •  " + profile.matches_won + " WINS";
+            _recordText.text = Upper(profile.username, string.Empty) + "  •  MATCHES " + profile.matches_played + "  •  WINS " + profile.matches_won;
         }
 
         /// <summary>

@@ -92,6 +92,7 @@ namespace ShowdownServer
         {
             var error = CheckRankedAccount(request.Account);
             if (error != null) return error;
+            RunRankedQueue();
             return ServerReply.Ok(RankedStatusOf(request.Account, request.Read<RankedStatusRequest>().instance_id));
         }
 

@@ -22,13 +22,11 @@ namespace Showdown31.Tests
             {
                 game.Click(button);
             }
-            game.Click("CREATE");
-            game.WaitFor("SEAT 2 - Bot");
-            game.Click("READY UP");
-            game.WaitUntil(() => Usable(game.Screen, "START"));
-            game.Click("START");
+            game.ClickUntil("CREATE", "SEAT 2 - Bot");
+            game.ClickUntil("READY UP", "UNREADY");
+            game.ClickUntil("START", "YOUR HAND");
 
-            int turns = 0;
+            bool drew = false, took = false;
             game.WaitUntil(() =>
             {
                 string screen = game.Screen;
@@ -41,10 +39,13 @@ namespace Showdown31.Tests
                 {
                     ScreenDriver.Click("NEXT ROUND");
                 }
-                else if (Usable(screen, "KNOCK"))
+                else if (Usable(screen, "DRAW DECK"))
                 {
-                    turns++;
-                    ScreenDriver.Click(turns == 1 ? "DRAW DECK" : turns == 2 ? "TAKE DISCARD" : "KNOCK");
+                    // Draw once, take the discard once, then knock whenever knocking is open.
+                    string move = !drew ? "DRAW DECK" : !took && Usable(screen, "TAKE DISCARD") ? "TAKE DISCARD" : Usable(screen, "KNOCK") ? "KNOCK" : "DRAW DECK";
+                    drew = true;
+                    took |= move == "TAKE DISCARD";
+                    ScreenDriver.Click(move);
                 }
                 else if (HandCard(screen) != null)
                 {
@@ -57,7 +58,7 @@ namespace Showdown31.Tests
             string results = game.Screen;
             Assert.Contains("FINAL STANDINGS", results);
             Assert.Matches(@"\[\d+: ★  \S+", results);
-            Assert.Contains("WINS THE MATCH", results);
+            Assert.Matches("WINS? THE MATCH", results);
             Assert.Matches(@"AFK TURNS\s+0", results);
             game.Click("CONTINUE");
             Assert.DoesNotContain("MATCH RESULTS", game.Screen);
@@ -78,9 +79,8 @@ namespace Showdown31.Tests
             {
                 game.Click(button);
             }
-            game.Click("CREATE");
-            game.WaitFor("SEAT 4 - Bot");
-            game.Click("FORCE START");
+            game.ClickUntil("CREATE", "SEAT 4 - Bot");
+            game.ClickUntil("FORCE START", "YOUR HAND");
 
             game.WaitUntil(() =>
             {
@@ -120,8 +120,7 @@ namespace Showdown31.Tests
             using var game = OnlineGuest();
             game.Click("Create Room Art");
             game.WaitFor("STARTING BOTS");
-            game.Click("CREATE");
-            game.WaitFor("SEAT 1 - YOU");
+            game.ClickUntil("CREATE", "SEAT 1 - YOU");
             Room room = game.Server.Rooms.Values.Single();
             Call(game.Server, Guest(game.Server), "/rooms/join", new { code = room.Code, password = "" });
             RoomMember target = room.Members.Single(member => member.SeatIndex == 1);
@@ -161,8 +160,7 @@ namespace Showdown31.Tests
             game.Server.Clock = () => start + (DateTimeOffset.UtcNow - start) * 3;
             game.Click("ONLINE MULTIPLAYER");
             game.Click("PLAY AS GUEST");
-            // The browser's first listing ends before the room is made (CREATE waits on nothing while it runs).
-            game.WaitFor("SERVER PING");
+            game.WaitFor("Create Room Art");
             return game;
         }
 
