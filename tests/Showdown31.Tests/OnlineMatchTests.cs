@@ -14,9 +14,7 @@ namespace Showdown31.Tests
         [Fact]
         public void MatchWithABot_DrawTakeDiscardKnock_ResultsOverlay_ThenNewGame()
         {
-            using var game = OnlineGuest();
-            game.Click("Create Room Art");
-            game.WaitFor("STARTING BOTS");
+            using var game = CreateRoomAsGuest();
             // Two seats (one bot) and two lives keep the match short.
             foreach (string button in new[] { "13", "13", "13", "13", "13", "13", "15", "15", "15", "20" })
             {
@@ -71,9 +69,7 @@ namespace Showdown31.Tests
         [Fact]
         public void TeamPlay_SwapsACardWithTheTeammate_ThenLeaveTableFromSettings()
         {
-            using var game = OnlineGuest();
-            game.Click("Create Room Art");
-            game.WaitFor("STARTING BOTS");
+            using var game = CreateRoomAsGuest();
             // Teams mode at four seats, filled with three bots.
             foreach (string button in new[] { "4", "20", "20", "20" })
             {
@@ -117,9 +113,7 @@ namespace Showdown31.Tests
         [Fact]
         public void PlayersReport_NeedsAReason_AndReachesTheServer()
         {
-            using var game = OnlineGuest();
-            game.Click("Create Room Art");
-            game.WaitFor("STARTING BOTS");
+            using var game = CreateRoomAsGuest();
             game.ClickUntil("CREATE", "SEAT 1 - YOU");
             Room room = game.Server.Rooms.Values.Single();
             Call(game.Server, Guest(game.Server), "/rooms/join", new { code = room.Code, password = "" });
@@ -152,7 +146,8 @@ namespace Showdown31.Tests
             return Regex.IsMatch(screen, @"\[\d+: " + Regex.Escape(label) + @"\]");
         }
 
-        private static TestGame OnlineGuest()
+        /// <summary>Opens the room creation as a guest.</summary>
+        private static TestGame CreateRoomAsGuest()
         {
             var game = new TestGame(withServer: true);
             // The server's time runs three times faster, so bots and deals don't keep the test waiting.
@@ -161,6 +156,8 @@ namespace Showdown31.Tests
             game.Click("ONLINE MULTIPLAYER");
             game.Click("PLAY AS GUEST");
             game.WaitFor("Create Room Art");
+            game.Click("Create Room Art");
+            game.WaitFor("STARTING BOTS");
             return game;
         }
 

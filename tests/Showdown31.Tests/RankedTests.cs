@@ -46,6 +46,8 @@ namespace Showdown31.Tests
             int frame = 0;
             game.WaitUntil(() =>
             {
+                // Long frames let the table's card animations keep up with the fast server.
+                EngineHost.Frame(0.25f);
                 if (++frame % 10 != 0) return false;
                 string screen = game.Screen;
                 if (screen.Contains("MATCH RESULTS")) return true;
