@@ -88,7 +88,6 @@ namespace Showdown31
     [Serializable]
     public sealed class RankedProfile
     {
-        public string user_id;
         public string username;
         public string rank_key;
         public string rank_label;

@@ -131,17 +131,11 @@ namespace Showdown31
             _searching = false;
         }
 
+        /// <summary>
+        /// Leaving hides the panel, whose OnDisable cancels a running search.
+        /// </summary>
         private void Back()
         {
-            if (_searching)
-            {
-                StopPolling();
-                _searching = false;
-                if (_account.isActiveAndEnabled)
-                {
-                    _account.StartCoroutine(_api.Cancel(_account.AccessToken, null));
-                }
-            }
             _back?.Invoke();
         }
 

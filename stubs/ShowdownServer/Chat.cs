@@ -32,8 +32,7 @@ namespace ShowdownServer
                 id = room.NextChatId++,
                 member_id = me.MemberId,
                 display_name = me.DisplayName,
-                text = text,
-                sent_at = Now.ToUnixTimeSeconds()
+                text = text
             });
             if (room.Chat.Count > ChatKept) room.Chat.RemoveRange(0, room.Chat.Count - ChatKept);
             return null;

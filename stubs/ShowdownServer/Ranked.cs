@@ -125,7 +125,6 @@ namespace ShowdownServer
             var standing = StandingOf(request.Account.Id);
             return ServerReply.Ok(new RankedProfile
             {
-                user_id = request.Account.Id,
                 username = request.Account.Username,
                 rank_key = RankKeys[standing.RankIndex],
                 rank_label = RankKeys[standing.RankIndex],

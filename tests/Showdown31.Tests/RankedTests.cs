@@ -39,16 +39,13 @@ namespace Showdown31.Tests
             game.Click("SEARCH");
             game.WaitFor("VOTE TO START");
             Assert.Contains("0 / 1 VOTES TO START", game.Screen);
-            // Game time on the server runs ten times faster, so bots and timed-out turns move quickly.
+            // A short match: two lives each, and server time ten times faster for deals and timeouts.
+            lock (server.Sync) server.Rooms.Values.Single().StartingLives = 2;
             var start = DateTimeOffset.UtcNow;
             server.Clock = () => start + (DateTimeOffset.UtcNow - start) * 10;
             game.Click("VOTE TO START");
-            int frame = 0;
             game.WaitUntil(() =>
             {
-                // Long frames let the table's card animations keep up with the fast server.
-                EngineHost.Frame(0.25f);
-                if (++frame % 10 != 0) return false;
                 string screen = game.Screen;
                 if (screen.Contains("MATCH RESULTS")) return true;
                 foreach (string button in new[] { "NEXT ROUND", "KNOCK" })
@@ -56,7 +53,7 @@ namespace Showdown31.Tests
                     if (screen.Contains(": " + button + "]")) ScreenDriver.Click(button);
                 }
                 return false;
-            }, 120f, "the match results");
+            }, 60f, "the match results");
 
             int irp;
             lock (server.Sync) irp = server.StandingOf(account.Profile.id).Irp;
@@ -69,41 +66,47 @@ namespace Showdown31.Tests
         }
 
         [Fact]
-        public void QueueMatchesFourAtOnceFillsTeamsWithBotsAfterTheWaitAndStartsOnTheVotes()
+        public void QueueMatchesFourAtOnceAndAPartyWithBotsAfterTheWaitThenStartsOnTheVotes()
         {
             var server = new GameServer(0);
             server.RankedBotFillDelay = TimeSpan.FromSeconds(8);
-            string[] players = Enumerable.Range(1, 5).Select(i => Register(server, "ranked_" + i)).ToArray();
-            JsonElement Search(string token, string mode) => Call(server, token, "POST", "/ranked/search", "{\"mode\":\"" + mode + "\",\"instance_id\":\"i\"}");
+            var players = Enumerable.Range(1, 6).Select(i => Register(server, "ranked_" + i)).ToArray();
+            JsonElement Post(int player, string path, string body) => Call(server, players[player].Token, "POST", path, body);
+            JsonElement Search(int player, string mode, string party = "") => Post(player, "/ranked/search", "{\"mode\":\"" + mode + "\",\"party_id\":\"" + party + "\",\"instance_id\":\"i\"}");
+            JsonElement Status(int player) => Post(player, "/ranked/status", "{}").GetProperty("data");
 
             Assert.Equal("registered_account_required", Call(server, Guest(server), "POST", "/ranked/search", "{\"mode\":\"ranked_standard\"}").GetProperty("error").GetProperty("code").GetString());
-            Assert.Equal("searching", Search(players[0], "ranked_standard").GetProperty("data").GetProperty("state").GetString());
-            Assert.True(Call(server, players[0], "POST", "/ranked/cancel", "{}").GetProperty("data").GetProperty("cancelled").GetBoolean());
-            Assert.Equal("idle", Call(server, players[0], "POST", "/ranked/status", "{}").GetProperty("data").GetProperty("state").GetString());
+            Assert.Equal("searching", Search(0, "ranked_standard").GetProperty("data").GetProperty("state").GetString());
+            Assert.True(Post(0, "/ranked/cancel", "{}").GetProperty("data").GetProperty("cancelled").GetBoolean());
+            Assert.Equal("idle", Status(0).GetProperty("state").GetString());
 
-            for (int i = 0; i < 3; i++) Search(players[i], "ranked_standard");
-            var full = Search(players[3], "ranked_standard").GetProperty("data");
+            for (int i = 0; i < 3; i++) Search(i, "ranked_standard");
+            var full = Search(3, "ranked_standard").GetProperty("data");
             Assert.Equal("matched", full.GetProperty("state").GetString());
             var room = full.GetProperty("room");
             Assert.True(room.GetProperty("is_ranked").GetBoolean());
             Assert.Equal(4, room.GetProperty("members").EnumerateArray().Count(m => !m.GetProperty("is_bot").GetBoolean()));
-            Assert.Equal(room.GetProperty("code").GetString(), Call(server, players[0], "POST", "/ranked/status", "{}").GetProperty("data").GetProperty("room").GetProperty("code").GetString());
-            Assert.Equal("already_matched", Call(server, players[0], "POST", "/ranked/cancel", "{}").GetProperty("error").GetProperty("code").GetString());
+            Assert.Equal(room.GetProperty("code").GetString(), Status(0).GetProperty("room").GetProperty("code").GetString());
+            Assert.Equal("already_matched", Post(0, "/ranked/cancel", "{}").GetProperty("error").GetProperty("code").GetString());
 
+            string request = Post(4, "/social/friends/request", "{\"target_user_id\":\"" + players[5].Id + "\"}").GetProperty("data").GetProperty("request_id").GetString();
+            Post(5, "/social/friends/respond", "{\"request_id\":\"" + request + "\",\"action\":\"accept\"}");
+            string invite = Post(4, "/social/invites", "{\"recipient_user_id\":\"" + players[5].Id + "\",\"invite_type\":\"ranked_party\",\"room_code\":\"\"}").GetProperty("data").GetProperty("invite_id").GetString();
+            string party = Post(5, "/social/invites/respond", "{\"invite_id\":\"" + invite + "\",\"action\":\"accept\"}").GetProperty("data").GetProperty("party").GetProperty("party_id").GetString();
             var start = DateTimeOffset.UtcNow;
             server.Clock = () => start;
-            Search(players[4], "ranked_teams");
+            Search(4, "ranked_teams", party);
             server.Clock = () => start.AddSeconds(7);
-            Assert.Equal("searching", Call(server, players[4], "POST", "/ranked/status", "{}").GetProperty("data").GetProperty("state").GetString());
+            Assert.Equal(("searching", 2), (Status(5).GetProperty("state").GetString(), Status(5).GetProperty("queued_players").GetInt32()));
             server.Clock = () => start.AddSeconds(9);
-            var teams = Call(server, players[4], "POST", "/ranked/status", "{}").GetProperty("data").GetProperty("room");
-            var members = teams.GetProperty("members").EnumerateArray().ToList();
-            Assert.Equal(3, members.Count(m => m.GetProperty("is_bot").GetBoolean()));
-            Assert.Equal(new[] { 1, 1, 2, 2 }, members.Select(m => m.GetProperty("team_id").GetInt32()).OrderBy(t => t));
+            var teams = Status(5).GetProperty("room");
+            var members = teams.GetProperty("members").EnumerateArray().ToLookup(m => m.GetProperty("is_bot").GetBoolean(), m => m.GetProperty("team_id").GetInt32());
+            Assert.Equal(new[] { 1, 1 }, members[false]);
+            Assert.Equal(new[] { 2, 2 }, members[true]);
 
             string code = teams.GetProperty("code").GetString();
-            var voted = Call(server, players[4], "POST", "/ranked/vote", "{\"code\":\"" + code + "\",\"vote\":true}").GetProperty("data");
-            Assert.Equal("playing", voted.GetProperty("status").GetString());
+            Assert.Equal("waiting", Post(4, "/ranked/vote", "{\"code\":\"" + code + "\",\"vote\":true}").GetProperty("data").GetProperty("status").GetString());
+            Assert.Equal("playing", Post(5, "/ranked/vote", "{\"code\":\"" + code + "\",\"vote\":true}").GetProperty("data").GetProperty("status").GetString());
         }
 
         [Fact]
@@ -130,10 +133,10 @@ namespace Showdown31.Tests
             Assert.Equal(120, GameServer.RateRanked(champion, new OnlineGamePlayer(), 1, 4, true).irp_after);
         }
 
-        private static string Register(GameServer server, string name)
+        private static (string Token, string Id) Register(GameServer server, string name)
         {
-            var reply = Call(server, null, "POST", "/auth/register", "{\"username\":\"" + name + "\",\"password\":\"password1234\"}");
-            return reply.GetProperty("data").GetProperty("tokens").GetProperty("access_token").GetString();
+            var data = Call(server, null, "POST", "/auth/register", "{\"username\":\"" + name + "\",\"password\":\"password1234\"}").GetProperty("data");
+            return (data.GetProperty("tokens").GetProperty("access_token").GetString(), data.GetProperty("account").GetProperty("id").GetString());
         }
 
         private static string Guest(GameServer server)
