@@ -85,8 +85,7 @@ namespace Showdown31.Tests
             Create(other, "public", "", 4);
             game.Click("Refresh Browser Hotspot");
             game.WaitFor("Table public");
-            game.Click("Table public");
-            Assert.Contains("SEAT 2 - YOU", game.WaitFor("LEAVE TABLE"));
+            Assert.Contains("SEAT 2 - YOU", game.ClickUntil("Table public", "LEAVE TABLE"));
         }
 
         public void Dispose()

@@ -18,13 +18,10 @@ namespace Showdown31.Tests
 
             game.Click("SOCIAL");
             game.Type("Search registered username...", "b");
-            game.Click("SEARCH PLAYER");
-            game.WaitFor("ENTER AT LEAST 2 CHARACTERS");
+            game.ClickUntil("SEARCH PLAYER", "ENTER AT LEAST 2 CHARACTERS");
             game.Type("Search registered username...", "bo");
-            game.Click("SEARCH PLAYER");
-            game.WaitFor("bob_31");
-            game.Click("ADD FRIEND");
-            game.WaitFor("FRIEND REQUEST SENT");
+            game.ClickUntil("SEARCH PLAYER", "bob_31");
+            game.ClickUntil("ADD FRIEND", "FRIEND REQUEST SENT");
             string requestId = Call(game.Server, bob, "/social/summary", null, "GET").GetProperty("incoming_requests")[0].GetProperty("request_id").GetString();
             Call(game.Server, bob, "/social/friends/respond", new { request_id = requestId, action = "accept" });
 
@@ -32,16 +29,13 @@ namespace Showdown31.Tests
             void OnTab(string tab, string text) => game.WaitUntil(() => { game.Click(tab); return game.Screen.Contains(text); }, 10f, text);
             Call(game.Server, bob, "/social/invites", new { recipient_user_id = account.Profile.id, invite_type = "ranked_party", room_code = "" });
             OnTab("FRIENDS", "RANKED PARTY INVITE");
-            game.Click("ACCEPT");
-            game.WaitFor("RANKED PARTY: bob_31, alice_31");
-            game.Click("LEAVE PARTY");
-            game.WaitFor("RANKED PARTY: SOLO");
+            game.ClickUntil("ACCEPT", "RANKED PARTY: bob_31, alice_31");
+            game.ClickUntil("LEAVE PARTY", "RANKED PARTY: SOLO");
 
             string code = PrivateRoom(game.Server, bob);
             Call(game.Server, bob, "/social/invites", new { recipient_user_id = account.Profile.id, invite_type = "lobby", room_code = code });
             OnTab("FRIENDS", "LOBBY INVITE • Friends Table");
-            game.Click("ACCEPT");
-            game.WaitFor("YOU • alice_31");
+            game.ClickUntil("ACCEPT", "YOU • alice_31");
             Assert.Equal(code, game.Server.RoomOf(account.Profile.id)?.Code);
         }
 
