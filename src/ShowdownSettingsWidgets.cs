@@ -11,7 +11,6 @@ namespace Showdown31
     /// </summary>
     public sealed class VolumeSliderWidget : MonoBehaviour
     {
-        private Slider _slider;
         private Text _valueText;
 
         public static VolumeSliderWidget Create(Transform parent, string label, float initial, Action<float> onChanged)
@@ -45,7 +44,6 @@ namespace Showdown31
             slider.SetValueWithoutNotify(Mathf.Clamp01(initial));
             background.raycastTarget = true;
 
-            widget._slider = slider;
             widget._valueText = UIFactory.CreateText(row, "Value", string.Empty, 19, Color.white, TextAnchor.MiddleRight, FontStyle.Bold);
             widget._valueText.rectTransform.anchorMin = new Vector2(0.88f, 0f);
             widget._valueText.rectTransform.offsetMax = new Vector2(-12f, 0f);

@@ -107,8 +107,8 @@ namespace Showdown31
         public static string ChallengeText(CardBackReference back, int index, LocalStatsData stats)
         {
             if (IsFree(back, index)) return "Free. This card back is always available.";
-            Challenge challenge = ChallengeFor(index, out int target);
-            GetProgress(back, index, stats, out int current, out target);
+            Challenge challenge = ChallengeFor(index, out _);
+            GetProgress(back, index, stats, out int current, out int target);
             string text = string.Format(challenge.Text, target);
             return current >= target ? text + "\n\nChallenge complete." : text + "\n\n" + (target - current) + " more to go.";
         }

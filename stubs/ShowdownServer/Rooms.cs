@@ -30,8 +30,6 @@ namespace ShowdownServer
         public string Status = "waiting";
         /// <summary>Rises on every change.</summary>
         public int Version = 1;
-        /// <summary>Start votes needed in a ranked room; 0 means every seated human.</summary>
-        public int RankedVotesRequired;
         public string HostMemberId;
         public readonly List<RoomMember> Members = new List<RoomMember>();
         public readonly HashSet<string> InviteTokens = new HashSet<string>();
@@ -66,8 +64,6 @@ namespace ShowdownServer
         /// <summary>0 means no team yet; teams count from 1.</summary>
         public int TeamId;
         public string CardBackKey = string.Empty;
-        /// <summary>The last request of this member; a player gone quiet is dropped.</summary>
-        public DateTimeOffset LastSeen;
     }
 
     /// <summary>A player report, kept for moderators.</summary>
@@ -88,8 +84,6 @@ namespace ShowdownServer
         private static readonly string[] ReportReasons = { "cheating_boosting", "harassment", "offensive_chat", "afk_griefing", "exploit_abuse", "other" };
         private static readonly string[] BotNames = { "Ace", "Dolly", "Rusty", "Lucky", "Queenie", "Knox", "Mabel", "Duke", "Penny", "Slim" };
         private readonly Random _roomRandom = new Random();
-        /// <summary>Clients poll their room every half second; one silent this long has gone.</summary>
-        private static readonly TimeSpan MemberTimeout = TimeSpan.FromSeconds(60);
 
         /// <summary>Every open room by code.</summary>
         public Dictionary<string, Room> Rooms { get; } = new Dictionary<string, Room>(StringComparer.Ordinal);
@@ -121,7 +115,6 @@ namespace ShowdownServer
             Map("POST", "/rooms/settings", request => WithMember<OnlineSettingsRequest>(request, r => r.code, UpdateSettings));
             Map("POST", "/rooms/start", request => WithMember<OnlineStartRequest>(request, r => r.code, StartMatch));
             Map("POST", "/rooms/report", ReportPlayer);
-            OnTick(DropSilentMembers);
         }
 
         // --- Lookups for the other parts ---
@@ -201,8 +194,7 @@ namespace ShowdownServer
                 DisplayName = account.Username,
                 IsSpectator = spectator,
                 SeatIndex = spectator ? -1 : FreeSeat(room),
-                CardBackKey = cardBackKey ?? string.Empty,
-                LastSeen = Now
+                CardBackKey = cardBackKey ?? string.Empty
             };
             room.Members.Add(member);
             if (room.HostMemberId == null) room.HostMemberId = member.MemberId;
@@ -268,7 +260,7 @@ namespace ShowdownServer
                 starting_lives = room.StartingLives,
                 team_size = room.TeamSize,
                 ranked_vote_yes = room.Seated.Count(member => !member.IsBot && member.RankedStartVote),
-                ranked_vote_required = room.RankedVotesRequired > 0 ? room.RankedVotesRequired : seatedHumans,
+                ranked_vote_required = seatedHumans,
                 version = room.Version,
                 allow_spectators = room.AllowSpectators,
                 show_teammate_cards = room.ShowTeammateCards,
@@ -343,11 +335,7 @@ namespace ShowdownServer
             if (room == null) return ServerReply.Fail(404, "room_not_found", "No room has that code.");
             // Joining a room you are already in just returns it.
             var already = FindMember(room, request.Account);
-            if (already != null)
-            {
-                already.LastSeen = Now;
-                return ServerReply.Ok(ViewOf(room, request.Account));
-            }
+            if (already != null) return ServerReply.Ok(ViewOf(room, request.Account));
             if (room.IsRanked) return ServerReply.Fail(403, "ranked_room", "Ranked tables are filled by matchmaking.");
             bool invited = !string.IsNullOrEmpty(body.invite_token) && room.InviteTokens.Contains(body.invite_token);
             if (room.PasswordRequired && !invited && body.password != room.Password)
@@ -391,7 +379,6 @@ namespace ShowdownServer
             if (room == null) return ServerReply.Fail(404, "room_not_found", "That room has closed.");
             var me = FindMember(room, request.Account);
             if (me == null) return ServerReply.Fail(403, "not_room_member", "You are no longer in that room.");
-            me.LastSeen = Now;
             var error = action(room, me, body);
             if (error != null) return error;
             // The action may have closed the room or removed the caller.
@@ -538,13 +525,6 @@ namespace ShowdownServer
             if ((body.details ?? string.Empty).Length > 500) return ServerReply.Fail(400, "details_too_long", "Details are limited to 500 characters.");
             Reports.Add(new PlayerReport { RoomCode = room.Code, ReporterAccountId = request.Account.Id, TargetMemberId = target.MemberId, TargetAccountId = target.AccountId, Reason = body.reason, Details = body.details ?? string.Empty, At = Now });
             return ServerReply.Ok(new OnlineSimpleData { done = true });
-        }
-
-        private void DropSilentMembers()
-        {
-            foreach (var room in Rooms.Values.ToList())
-                foreach (var member in room.Members.Where(member => !member.IsBot && Now - member.LastSeen > MemberTimeout).ToList())
-                    RemoveMember(room, member);
         }
 
         // --- Rules ---

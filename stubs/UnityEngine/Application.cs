@@ -8,15 +8,9 @@ namespace UnityEngine
 {
     public enum RuntimePlatform
     {
-        OSXEditor = 0,
         OSXPlayer = 1,
         WindowsPlayer = 2,
-        WindowsEditor = 7,
-        IPhonePlayer = 8,
-        Android = 11,
-        LinuxPlayer = 13,
-        LinuxEditor = 16,
-        WebGLPlayer = 17
+        LinuxPlayer = 13
     }
 
     public static class Application
@@ -48,9 +42,7 @@ namespace UnityEngine
     public static class Time
     {
         private static readonly Stopwatch _clock = Stopwatch.StartNew();
-        private static float _timeScale = 1f;
 
-        internal static double Elapsed;
         internal static double UnscaledElapsed;
 
         public static float unscaledTime => (float)UnscaledElapsed;
@@ -58,34 +50,24 @@ namespace UnityEngine
         public static float realtimeSinceStartup => (float)_clock.Elapsed.TotalSeconds;
         public static int frameCount { get; private set; }
 
-        public static float timeScale
-        {
-            get => _timeScale;
-            set => _timeScale = Math.Max(0f, value);
-        }
-
         internal static void Advance(float deltaSeconds)
         {
             frameCount++;
             unscaledDeltaTime = deltaSeconds;
             UnscaledElapsed += deltaSeconds;
-            Elapsed += deltaSeconds * _timeScale;
         }
 
         internal static void Reset()
         {
-            Elapsed = 0;
             UnscaledElapsed = 0;
             unscaledDeltaTime = 0f;
             frameCount = 0;
-            _timeScale = 1f;
             _clock.Restart();
         }
     }
 
     public enum KeyCode
     {
-        None = 0,
         Return = 13,
         Escape = 27,
         P = 112,
@@ -163,8 +145,6 @@ namespace UnityEngine
             new Resolution { width = 1600, height = 900 },
             new Resolution { width = 1920, height = 1080 }
         };
-
-        public static Resolution currentResolution => new Resolution { width = width, height = height };
 
         public static Rect safeArea => new Rect(0f, 0f, width, height);
 

@@ -50,8 +50,8 @@ namespace UnityEngine
             if (string.IsNullOrEmpty(path)) return null;
             Object asset = Load(path, type);
             if (asset != null) return asset;
-            if (type == typeof(Sprite)) asset = Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), new Vector2(0.5f, 0.5f), 100f);
-            else if (type == typeof(Texture2D)) asset = new Texture2D(1, 1);
+            if (type == typeof(Sprite)) asset = Sprite.Create(new Texture2D(1, 1, TextureFormat.RGBA32, true), new Rect(0f, 0f, 1f, 1f), new Vector2(0.5f, 0.5f), 100f);
+            else if (type == typeof(Texture2D)) asset = new Texture2D(1, 1, TextureFormat.RGBA32, true);
             else if (type == typeof(AudioClip)) asset = new AudioClip();
             else return null;
             asset.name = Path.GetFileName(path);
@@ -82,7 +82,7 @@ namespace UnityEngine
                 return asset;
             }
 
-            var texture = new Texture2D(2, 2);
+            var texture = new Texture2D(2, 2, TextureFormat.RGBA32, true);
             if (!texture.LoadImage(File.ReadAllBytes(file))) return null;
             if (type == typeof(Texture2D)) return texture;
             texture.name = Path.GetFileNameWithoutExtension(file);
@@ -99,21 +99,12 @@ namespace UnityEngine
 
     public enum TextureFormat
     {
-        Alpha8 = 1,
-        RGB24 = 3,
-        RGBA32 = 4,
-        ARGB32 = 5
+        RGBA32 = 4
     }
 
-    /// <summary>A texture of known size; pixels are kept only as far as SetPixels32 stores them, nothing is decoded or drawn.</summary>
+    /// <summary>A texture of known size; no pixels are kept, nothing is decoded or drawn.</summary>
     public sealed class Texture2D : Object
     {
-        private Color32[] _pixels;
-
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true)
-        {
-        }
-
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             this.width = width;
@@ -130,11 +121,12 @@ namespace UnityEngine
             if (data == null || data.Length < 24 || !data.Take(8).SequenceEqual(signature)) return false;
             width = (data[16] << 24) | (data[17] << 16) | (data[18] << 8) | data[19];
             height = (data[20] << 24) | (data[21] << 16) | (data[22] << 8) | data[23];
-            _pixels = null;
             return true;
         }
 
-        public void SetPixels32(Color32[] colors) => _pixels = colors;
+        public void SetPixels32(Color32[] colors)
+        {
+        }
 
         public void Apply()
         {

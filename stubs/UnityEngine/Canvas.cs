@@ -5,9 +5,7 @@ namespace UnityEngine
 {
     public enum RenderMode
     {
-        ScreenSpaceOverlay = 0,
-        ScreenSpaceCamera = 1,
-        WorldSpace = 2
+        ScreenSpaceOverlay = 0
     }
 
     public enum TextAnchor
@@ -19,16 +17,13 @@ namespace UnityEngine
         MiddleCenter = 4,
         MiddleRight = 5,
         LowerLeft = 6,
-        LowerCenter = 7,
-        LowerRight = 8
+        LowerCenter = 7
     }
 
     public enum FontStyle
     {
         Normal = 0,
-        Bold = 1,
-        Italic = 2,
-        BoldAndItalic = 3
+        Bold = 1
     }
 
     public enum HorizontalWrapMode
@@ -86,10 +81,6 @@ namespace UnityEngine
 
     public sealed class Font : Object
     {
-        public Font()
-        {
-        }
-
         public Font(string name)
         {
             this.name = name;

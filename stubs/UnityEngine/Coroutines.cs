@@ -4,12 +4,8 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public class YieldInstruction
-    {
-    }
-
     /// <summary>A running coroutine; EngineHost steps it. Yielding it waits until it ends.</summary>
-    public sealed class Coroutine : YieldInstruction
+    public sealed class Coroutine
     {
         internal readonly MonoBehaviour Owner;
         /// <summary>The routine and the nested routines it yielded, innermost on top.</summary>
@@ -27,8 +23,8 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Waits the given seconds of scaled game time.</summary>
-    public sealed class WaitForSeconds : YieldInstruction
+    /// <summary>Waits the given seconds of game time.</summary>
+    public sealed class WaitForSeconds
     {
         internal readonly float Seconds;
 
@@ -39,7 +35,7 @@ namespace UnityEngine
     }
 
     /// <summary>Waits the given seconds of unscaled time; the wait starts each time it is yielded, so one instance can be reused.</summary>
-    public sealed class WaitForSecondsRealtime : YieldInstruction
+    public sealed class WaitForSecondsRealtime
     {
         public WaitForSecondsRealtime(float time)
         {
@@ -50,7 +46,7 @@ namespace UnityEngine
     }
 
     /// <summary>An operation finishing in the background; yielding it waits until isDone.</summary>
-    public class AsyncOperation : YieldInstruction
+    public class AsyncOperation
     {
         private volatile bool _isDone;
 

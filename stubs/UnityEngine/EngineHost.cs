@@ -386,7 +386,7 @@ namespace UnityEngine
 
                 coroutine.WaitingFor = current;
                 coroutine.YieldFrame = Time.frameCount;
-                if (current is WaitForSeconds wait) coroutine.ResumeTime = Time.Elapsed + wait.Seconds;
+                if (current is WaitForSeconds wait) coroutine.ResumeTime = Time.UnscaledElapsed + wait.Seconds;
                 if (current is WaitForSecondsRealtime realtimeWait) coroutine.ResumeTime = Time.UnscaledElapsed + realtimeWait.waitTime;
                 return;
             }
@@ -399,7 +399,6 @@ namespace UnityEngine
             switch (coroutine.WaitingFor)
             {
                 case WaitForSeconds _:
-                    return Time.Elapsed >= coroutine.ResumeTime;
                 case WaitForSecondsRealtime _:
                     return Time.UnscaledElapsed >= coroutine.ResumeTime;
                 case Coroutine other:

@@ -68,16 +68,7 @@ namespace UnityEngine
 
             foreach (RequireComponent require in componentType.GetCustomAttributes<RequireComponent>(true))
             {
-                foreach (Type required in new[] { require.m_Type0, require.m_Type1, require.m_Type2 })
-                {
-                    if (required != null && GetComponent(required) == null) AddComponent(required);
-                }
-            }
-
-            if (componentType.IsDefined(typeof(DisallowMultipleComponent), true) && GetComponent(componentType) != null)
-            {
-                Debug.LogWarning("Can't add " + componentType.Name + " twice to " + name + ".");
-                return null;
+                if (GetComponent(require.m_Type0) == null) AddComponent(require.m_Type0);
             }
 
             var component = (Component)Activator.CreateInstance(componentType, true);

@@ -15,9 +15,8 @@ using System.Text.Json;
 namespace UnityEngine
 {
     /// <summary>
-    /// Unity's JSON rules: fields only (public, or non-public with [SerializeField]; not static,
-    /// readonly or [NonSerialized]), nested [Serializable] classes and structs, arrays and List&lt;T&gt;,
-    /// enums as numbers; unknown keys are ignored and missing keys keep the initialised values.
+    /// Unity's JSON rules: public fields only (not static or readonly), nested [Serializable] classes
+    /// and structs, arrays; unknown keys are ignored and missing keys keep the initialised values.
     /// Unity never stores null: null strings are written as "", null arrays as [] and null nested
     /// objects as default objects, and a JSON null reads back the same way. Sprite, Texture2D and
     /// AudioClip fields are written as their Resources path and read back with Resources.Load.
@@ -86,10 +85,8 @@ namespace UnityEngine
             var chain = new List<Type>();
             for (Type t = type; t != null && t != typeof(object) && t != typeof(ValueType); t = t.BaseType) chain.Insert(0, t);
             FieldInfo[] fields = chain
-                .SelectMany(t => t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                .Where(field => !field.IsInitOnly && !field.IsDefined(typeof(NonSerializedAttribute))
-                    && (field.IsPublic || field.IsDefined(typeof(SerializeField)))
-                    && IsSupported(field.FieldType))
+                .SelectMany(t => t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.DeclaredOnly))
+                .Where(field => !field.IsInitOnly && IsSupported(field.FieldType))
                 .ToArray();
             _fields[type] = fields;
             return fields;
@@ -103,20 +100,15 @@ namespace UnityEngine
             return IsSerializableObject(type);
         }
 
-        private static bool IsLeaf(Type type) => type.IsPrimitive || type.IsEnum || type == typeof(string) || typeof(Object).IsAssignableFrom(type);
+        private static bool IsLeaf(Type type) => type.IsPrimitive || type == typeof(string) || typeof(Object).IsAssignableFrom(type);
 
         private static bool IsSerializableObject(Type type) =>
             !type.IsAbstract && !type.IsInterface && !type.IsGenericTypeDefinition && !type.IsPrimitive
             && type.IsDefined(typeof(SerializableAttribute), false) && ElementType(type) == null
             && !typeof(Delegate).IsAssignableFrom(type);
 
-        /// <summary>The element type of an array or List&lt;T&gt;, else null.</summary>
-        private static Type ElementType(Type type)
-        {
-            if (type.IsArray) return type.GetArrayRank() == 1 ? type.GetElementType() : null;
-            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>)) return type.GetGenericArguments()[0];
-            return null;
-        }
+        /// <summary>The element type of a one-dimensional array, else null.</summary>
+        private static Type ElementType(Type type) => type.IsArray && type.GetArrayRank() == 1 ? type.GetElementType() : null;
 
         private static object NewInstance(Type type)
         {
@@ -150,20 +142,10 @@ namespace UnityEngine
             {
                 writer.WriteBooleanValue((bool)value);
             }
-            else if (type.IsEnum)
+            else if (type == typeof(float))
             {
-                writer.WriteNumberValue(Convert.ToInt64(value, CultureInfo.InvariantCulture));
-            }
-            else if (type == typeof(float) || type == typeof(double))
-            {
-                double number = Convert.ToDouble(value, CultureInfo.InvariantCulture);
-                if (double.IsNaN(number) || double.IsInfinity(number)) number = 0;
-                if (type == typeof(float)) writer.WriteNumberValue((float)number);
-                else writer.WriteNumberValue(number);
-            }
-            else if (type == typeof(ulong))
-            {
-                writer.WriteNumberValue((ulong)value);
+                float number = (float)value;
+                writer.WriteNumberValue(float.IsNaN(number) || float.IsInfinity(number) ? 0f : number);
             }
             else if (type.IsPrimitive)
             {
@@ -214,20 +196,12 @@ namespace UnityEngine
                 return kind == JsonValueKind.String && bool.TryParse(json.GetString(), out bool parsed) && parsed;
             }
 
-            if (type.IsEnum)
-            {
-                if (kind == JsonValueKind.Number) return Enum.ToObject(type, json.TryGetInt64(out long number) ? number : (long)json.GetDouble());
-                if (kind == JsonValueKind.String && Enum.TryParse(type, json.GetString(), true, out object named)) return named;
-                return Activator.CreateInstance(type);
-            }
-
             if (type.IsPrimitive)
             {
                 string text = kind == JsonValueKind.Number ? json.GetRawText() : kind == JsonValueKind.String ? json.GetString() : null;
                 if (text == null || !double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out double number))
                     return Activator.CreateInstance(type);
-                if (type == typeof(float) || type == typeof(double)) return Convert.ChangeType(number, type, CultureInfo.InvariantCulture);
-                if (type == typeof(ulong) && ulong.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out ulong big)) return big;
+                if (type == typeof(float)) return (float)number;
                 if (long.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out long whole))
                     return Convert.ChangeType(whole, type, CultureInfo.InvariantCulture);
                 return Convert.ChangeType(Math.Truncate(number), type, CultureInfo.InvariantCulture);
@@ -246,16 +220,9 @@ namespace UnityEngine
                     foreach (JsonElement item in json.EnumerateArray()) items.Add(ReadValue(item, element));
                 }
 
-                if (type.IsArray)
-                {
-                    Array array = Array.CreateInstance(element, items.Count);
-                    for (int i = 0; i < items.Count; i++) array.SetValue(items[i], i);
-                    return array;
-                }
-
-                var list = (IList)Activator.CreateInstance(type);
-                foreach (object item in items) list.Add(item);
-                return list;
+                Array array = Array.CreateInstance(element, items.Count);
+                for (int i = 0; i < items.Count; i++) array.SetValue(items[i], i);
+                return array;
             }
 
             object nested = NewInstance(type);

@@ -64,8 +64,7 @@ namespace UnityEngine.Networking
             InProgress = 0,
             Success = 1,
             ConnectionError = 2,
-            ProtocolError = 3,
-            DataProcessingError = 4
+            ProtocolError = 3
         }
 
         private static readonly HttpClient _client = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
@@ -73,15 +72,6 @@ namespace UnityEngine.Networking
         private readonly CancellationTokenSource _abort = new CancellationTokenSource();
         private UnityWebRequestAsyncOperation _operation;
         private volatile bool _isDone;
-
-        public UnityWebRequest()
-        {
-        }
-
-        public UnityWebRequest(string url)
-        {
-            this.url = url;
-        }
 
         public UnityWebRequest(string url, string method)
         {
@@ -100,7 +90,6 @@ namespace UnityEngine.Networking
         public Result result { get; private set; } = Result.InProgress;
         public long responseCode { get; private set; }
         public string error { get; private set; }
-        public bool isDone => _isDone;
 
         /// <summary>Form-style escaping: spaces become '+'.</summary>
         public static string EscapeURL(string s) => WebUtility.UrlEncode(s);

@@ -53,8 +53,6 @@ namespace UnityEngine
 
         public static bool operator !=(Object x, Object y) => !(x == y);
 
-        public static implicit operator bool(Object exists) => !IsNull(exists);
-
         /// <summary>Destroys the object at the end of the current frame, as Unity does.</summary>
         public static void Destroy(Object obj)
         {

@@ -26,7 +26,7 @@ namespace UnityEngine
     /// horizontal layout group, or, in free layout, siblings (or a child and its parent's other children)
     /// whose middles lie within each other's height on the screen.
     ///
-    /// Matching (Click, Type, SetSlider, SetToggle): a number is the control numbered so in the last
+    /// Matching (Click, Type, SetSlider): a number is the control numbered so in the last
     /// Render. Otherwise the target is compared case-insensitively, rich tags stripped and blanks
     /// collapsed, with each control's label and its GameObject's name: an exact match (label or name) beats
     /// a label or name that starts with the target, which beats a label that contains it. Within the best kind of match the
@@ -141,13 +141,6 @@ namespace UnityEngine
         {
             Entry entry = Find(nameOrLabel, new[] { Kind.Slider }, "slider");
             Deliver(() => ((Slider)entry.Control).value = value);
-        }
-
-        /// <summary>Sets a Toggle on or off (onValueChanged runs when it changes).</summary>
-        public static void SetToggle(string nameOrLabel, bool isOn)
-        {
-            Entry entry = Find(nameOrLabel, new[] { Kind.Toggle }, "toggle");
-            Deliver(() => ((Toggle)entry.Control).isOn = isOn);
         }
 
         /// <summary>Presses a key for the next frame: a KeyCode name, case-insensitive ("Escape", "P", "Return").</summary>

@@ -1,19 +1,8 @@
 // Stand-in of Unity's event data types (UnityEngine.EventSystems) for running the game's scripts outside Unity.
 namespace UnityEngine.EventSystems
 {
-    public class BaseEventData
+    public class PointerEventData
     {
-        public BaseEventData(EventSystem eventSystem)
-        {
-        }
-    }
-
-    public class PointerEventData : BaseEventData
-    {
-        public PointerEventData(EventSystem eventSystem) : base(eventSystem)
-        {
-        }
-
         public Vector2 position { get; set; }
         public Vector2 pressPosition { get; set; }
         public bool eligibleForClick { get; set; }

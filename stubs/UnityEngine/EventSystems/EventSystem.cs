@@ -60,15 +60,7 @@ namespace UnityEngine.EventSystems
         }
     }
 
-    public abstract class BaseInputModule : UIBehaviour
-    {
-    }
-
-    public abstract class PointerInputModule : BaseInputModule
-    {
-    }
-
-    public class StandaloneInputModule : PointerInputModule
+    public class StandaloneInputModule : UIBehaviour
     {
     }
 

@@ -16,11 +16,7 @@ namespace UnityEngine.UI
     {
     }
 
-    public abstract class BaseMeshEffect : UIBehaviour
-    {
-    }
-
-    public class Shadow : BaseMeshEffect
+    public class Shadow : UIBehaviour
     {
         public Color effectColor { get; set; } = new Color(0f, 0f, 0f, 0.5f);
 
@@ -39,15 +35,12 @@ namespace UnityEngine.UI
         public enum ScaleMode
         {
             ConstantPixelSize = 0,
-            ScaleWithScreenSize = 1,
-            ConstantPhysicalSize = 2
+            ScaleWithScreenSize = 1
         }
 
         public enum ScreenMatchMode
         {
-            MatchWidthOrHeight = 0,
-            Expand = 1,
-            Shrink = 2
+            MatchWidthOrHeight = 0
         }
 
         public ScaleMode uiScaleMode { get; set; } = ScaleMode.ConstantPixelSize;

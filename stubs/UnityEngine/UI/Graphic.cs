@@ -1,4 +1,4 @@
-// Stand-in of Unity's UI graphics (Graphic, MaskableGraphic, Image, Text) for running the game's scripts outside
+// Stand-in of Unity's UI graphics (Graphic, Image, Text) for running the game's scripts outside
 // Unity. Nothing is drawn: the components keep what the scripts set and read.
 using System.Text.RegularExpressions;
 using UnityEngine.EventSystems;
@@ -19,18 +19,12 @@ namespace UnityEngine.UI
 
     }
 
-    public abstract class MaskableGraphic : Graphic
-    {
-    }
-
-    public class Image : MaskableGraphic
+    public class Image : Graphic
     {
         public enum Type
         {
             Simple = 0,
-            Sliced = 1,
-            Tiled = 2,
-            Filled = 3
+            Sliced = 1
         }
 
         public Sprite sprite { get; set; }
@@ -40,7 +34,7 @@ namespace UnityEngine.UI
         public bool preserveAspect { get; set; }
     }
 
-    public class Text : MaskableGraphic
+    public class Text : Graphic
     {
         private static readonly Regex RichTag = new Regex("</?(b|i|size|color|material|quad)(=[^>]*)?>", RegexOptions.IgnoreCase);
         private string _text = string.Empty;

@@ -11,21 +11,13 @@ namespace UnityEngine.UI
         public enum ContentType
         {
             Standard = 0,
-            Autocorrected = 1,
-            IntegerNumber = 2,
-            DecimalNumber = 3,
-            Alphanumeric = 4,
-            Name = 5,
-            EmailAddress = 6,
             Password = 7,
-            Pin = 8,
-            Custom = 9
+            Pin = 8
         }
 
         public enum LineType
         {
             SingleLine = 0,
-            MultiLineSubmit = 1,
             MultiLineNewline = 2
         }
 

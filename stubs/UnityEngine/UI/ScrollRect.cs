@@ -9,16 +9,13 @@ namespace UnityEngine.UI
     {
         public enum MovementType
         {
-            Unrestricted = 0,
             Elastic = 1,
             Clamped = 2
         }
 
         public enum ScrollbarVisibility
         {
-            Permanent = 0,
-            AutoHide = 1,
-            AutoHideAndExpandViewport = 2
+            Permanent = 0
         }
 
         public RectTransform content { get; set; }

@@ -35,10 +35,7 @@ namespace UnityEngine.UI
         public enum Mode
         {
             None = 0,
-            Horizontal = 1,
-            Vertical = 2,
-            Automatic = 3,
-            Explicit = 4
+            Automatic = 3
         }
 
         public Mode mode { get; set; }
@@ -52,9 +49,7 @@ namespace UnityEngine.UI
         public enum Transition
         {
             None = 0,
-            ColorTint = 1,
-            SpriteSwap = 2,
-            Animation = 3
+            ColorTint = 1
         }
 
         public Navigation navigation { get; set; } = Navigation.defaultNavigation;
@@ -131,10 +126,7 @@ namespace UnityEngine.UI
     {
         public enum Direction
         {
-            LeftToRight = 0,
-            RightToLeft = 1,
-            BottomToTop = 2,
-            TopToBottom = 3
+            LeftToRight = 0
         }
 
         [Serializable]
@@ -215,9 +207,7 @@ namespace UnityEngine.UI
         public enum Direction
         {
             LeftToRight = 0,
-            RightToLeft = 1,
-            BottomToTop = 2,
-            TopToBottom = 3
+            BottomToTop = 2
         }
 
         private float _value;
