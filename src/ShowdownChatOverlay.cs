@@ -42,7 +42,6 @@ namespace Showdown31
 
         private bool _sending;
         private string _roomCode;
-        private string _layerKey;
         private string _renderKey;
         private int _lastSeenId;
         private OnlineChatMessage[] _sent;
@@ -162,7 +161,8 @@ namespace Showdown31
             }
         }
 
-        private void Update()
+        // After the panel's own frame work, so a screen it raised this frame is covered again at once.
+        private void LateUpdate()
         {
             if (_panel == null || _root == null)
             {
@@ -178,7 +178,6 @@ namespace Showdown31
             if (!inRoom)
             {
                 _roomCode = null;
-                _layerKey = null;
                 return;
             }
 
@@ -193,12 +192,16 @@ namespace Showdown31
             }
 
             // The panel raises the lobby or table when it switches to it; the chat goes back above
-            // it then, and stays below overlays opened later.
-            string layerKey = room.code + "|" + room.status;
-            if (!string.Equals(_layerKey, layerKey, StringComparison.Ordinal))
+            // that screen whenever it is raised, and stays below overlays opened later.
+            Transform layer = _root.transform;
+            for (int i = layer.GetSiblingIndex() + 1; i < layer.parent.childCount; i++)
             {
-                _layerKey = layerKey;
-                _root.transform.SetAsLastSibling();
+                GameObject above = layer.parent.GetChild(i).gameObject;
+                if (above.activeSelf && (above.name == "Online Lobby" || above.name == "Online Match"))
+                {
+                    layer.SetAsLastSibling();
+                    break;
+                }
             }
 
             OnlineChatMessage[] messages = LastId(_sent) > LastId(room.chat_messages) ? _sent : room.chat_messages;

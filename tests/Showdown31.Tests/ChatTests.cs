@@ -18,15 +18,16 @@ namespace Showdown31.Tests
             game.WaitFor("Create Room Art");
             game.Click("Create Room Art");
             game.Type("Room name", "Chat Table");
-            game.ClickUntil("CREATE", "ROOM CHAT");
+            game.WaitFor("STARTING BOTS  NO BOTS");
+            game.Click("20");
+            game.ClickUntil("CREATE", "SEAT 2 - Bot");
 
-            game.Type("Type a message...", "  hello table ");
+            game.Type("Type a message...", "  hello from the host ");
             game.Click("SEND");
-            game.WaitFor(": hello table");
+            game.WaitFor(": hello from the host");
             string code = game.Server.Rooms.Keys.Single();
             string other = Call(game.Server, null, "/auth/guest", "{}").GetProperty("data").GetProperty("tokens").GetProperty("access_token").GetString();
-            Call(game.Server, other, "/rooms/join", "{\"code\":\"" + code + "\"}");
-            Assert.Equal("message_too_long", Call(game.Server, other, "/rooms/chat", "{\"code\":\"" + code + "\",\"text\":\"" + new string('x', 201) + "\"}").GetProperty("error").GetProperty("code").GetString());
+            Assert.Contains("hello from the host", Call(game.Server, other, "/rooms/join", "{\"code\":\"" + code + "\"}").GetRawText());
             Call(game.Server, other, "/rooms/chat", "{\"code\":\"" + code + "\",\"text\":\"hi there\"}");
             game.WaitFor(": hi there");
 
