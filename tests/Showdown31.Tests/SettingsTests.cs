@@ -8,27 +8,36 @@ namespace Showdown31.Tests
     public sealed class SettingsTests
     {
         [Fact]
+        public void JukeboxShowsTheMenuTrackStepsBothWaysAndAMatchPlaysTheGameTrack()
+        {
+            using var game = new TestGame();
+            Assert.Contains("◉ MENU_THEME", game.Screen);
+            game.Click("▶");
+            Assert.Contains("◉ GAME_THEME", game.Screen);
+            game.Click("▶");
+            game.Click("▶");
+            Assert.Contains("◉ MENU_THEME", game.Screen);
+            game.Click("◀");
+            Assert.Contains("◉ INTERLUDE", game.Screen);
+            game.Click("PLAY WITH BOTS");
+            game.Click("START MATCH");
+            Assert.Contains("◉ GAME_THEME", game.Screen);
+        }
+
+        [Fact]
         public void SettingsAreKeptAcrossARestartAndReloadCountsTheClips()
         {
-            // A Resources folder of its own, so clips can be added while the game runs.
-            string resources = Path.Combine(Path.GetTempPath(), "showdown31-res-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(resources);
-            File.Copy(Path.Combine(AppContext.BaseDirectory, "Resources", "ShowdownVisualLibrary.json"), Path.Combine(resources, "ShowdownVisualLibrary.json"));
-            EngineHost.ResourcesPath = resources;
+            // The shipped clips; one more is added while the game runs, to check RELOAD.
+            string added = Path.Combine(AppContext.BaseDirectory, "Resources", "Audio", "Sfx", "added_test_clip.wav");
             try
             {
                 using var game = new TestGame();
                 game.Click("SETTINGS");
-                Assert.Contains("0 MUSIC TRACK  •  0 SOUND EFFECTS", game.Screen);
+                Assert.Contains("3 MUSIC TRACK  •  13 SOUND EFFECTS", game.Screen);
 
-                Directory.CreateDirectory(Path.Combine(resources, "Audio", "Music"));
-                Directory.CreateDirectory(Path.Combine(resources, "Audio", "Sfx"));
-                File.WriteAllText(Path.Combine(resources, "Audio", "Music", "menu_theme.wav"), string.Empty);
-                File.WriteAllText(Path.Combine(resources, "Audio", "Sfx", "click.wav"), string.Empty);
-                File.WriteAllText(Path.Combine(resources, "Audio", "Sfx", "knock.wav"), string.Empty);
+                File.Copy(Path.Combine(AppContext.BaseDirectory, "Resources", "Audio", "Sfx", "click.wav"), added);
                 game.Click("RELOAD AUDIO / ART");
-                Assert.Contains("1 MUSIC TRACK  •  2 SOUND EFFECTS", game.Screen);
-                Assert.Contains("◉ MENU_THEME", game.Screen);
+                Assert.Contains("3 MUSIC TRACK  •  14 SOUND EFFECTS", game.Screen);
 
                 ScreenDriver.SetSlider("MUSIC VOLUME", 0.3f);
                 game.Click("CHANGE");
@@ -53,8 +62,7 @@ namespace Showdown31.Tests
             }
             finally
             {
-                EngineHost.ResourcesPath = null;
-                Directory.Delete(resources, true);
+                File.Delete(added);
             }
         }
     }
