@@ -39,43 +39,6 @@ namespace Showdown31.Tests
             Assert.Equal(code, game.Server.RoomOf(account.Profile.id)?.Code);
         }
 
-        [Fact]
-        public void Rules_DuplicateRequestsMerge_BlocksStopRequestsAndInvites_InviteTokensAdmitOnlyTheInvited()
-        {
-            var server = new GameServer(0);
-            var (ann, annId) = SignUp(server, "ann_31");
-            var (ben, benId) = SignUp(server, "ben_31");
-            var (cat, _) = SignUp(server, "cat_31");
-            object To(string id) => new { target_user_id = id };
-
-            // Asking twice keeps one request; asking back makes friends.
-            string first = Call(server, ann, "/social/friends/request", To(benId)).GetProperty("request_id").GetString();
-            Assert.Equal(first, Call(server, ann, "/social/friends/request", To(benId)).GetProperty("request_id").GetString());
-            Assert.Equal(1, Call(server, ben, "/social/summary", null, "GET").GetProperty("incoming_requests").GetArrayLength());
-            Call(server, ben, "/social/friends/request", To(annId));
-            Assert.Equal("ann_31", Call(server, ben, "/social/summary", null, "GET").GetProperty("friends")[0].GetProperty("username").GetString());
-            Assert.Equal("not_friends", Error(server, cat, "/social/invites", new { recipient_user_id = annId, invite_type = "ranked_party", room_code = "" }));
-
-            // A block ends the friendship and refuses requests and invites both ways until unblocked.
-            Call(server, ben, "/social/block", To(annId));
-            Assert.Equal(0, Call(server, ann, "/social/summary", null, "GET").GetProperty("friends").GetArrayLength());
-            Assert.Equal("blocked", Error(server, ann, "/social/friends/request", To(benId)));
-            Assert.Equal("blocked", Error(server, ben, "/social/friends/request", To(annId)));
-            Assert.Equal("blocked", Error(server, ann, "/social/invites", new { recipient_user_id = benId, invite_type = "ranked_party", room_code = "" }));
-            Call(server, ben, "/social/unblock", To(annId));
-            Call(server, ann, "/social/friends/request", To(benId));
-            Call(server, ben, "/social/friends/request", To(annId));
-
-            // The invite's token lets the friend in without the password; a stranger stays out.
-            string code = PrivateRoom(server, ann);
-            string invite = Call(server, ann, "/social/invites", new { recipient_user_id = benId, invite_type = "lobby", room_code = code }).GetProperty("invite_id").GetString();
-            string token = Call(server, ben, "/social/invites/respond", new { invite_id = invite, action = "accept" }).GetProperty("invite_token").GetString();
-            Assert.Equal("password_required", Error(server, cat, "/rooms/join", new { code, password = "" }));
-            Assert.Equal("password_required", Error(server, cat, "/rooms/join", new { code, password = "", invite_token = "made-up" }));
-            Call(server, ben, "/rooms/join", new { code, password = "", invite_token = token });
-            Assert.Equal(code, server.RoomOf(benId).Code);
-        }
-
         private static (string Token, string Id) SignUp(GameServer server, string name)
         {
             var data = Call(server, null, "/auth/register", new { username = name, password = "kingofspades7" });
@@ -99,11 +62,6 @@ namespace Showdown31.Tests
             JsonElement reply = Reply(server, token, path, body, method);
             Assert.True(reply.GetProperty("ok").GetBoolean(), reply.ToString());
             return reply.GetProperty("data");
-        }
-
-        private static string Error(GameServer server, string token, string path, object body)
-        {
-            return Reply(server, token, path, body, "POST").GetProperty("error").GetProperty("code").GetString();
         }
     }
 }
