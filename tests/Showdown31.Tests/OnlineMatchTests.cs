@@ -55,8 +55,12 @@ namespace Showdown31.Tests
 
             string results = game.Screen;
             Assert.Contains("FINAL STANDINGS", results);
-            Assert.Matches(@"\[\d+: ★  \S+", results);
-            Assert.Matches("WINS? THE MATCH", results);
+            // Both players can lose their last life in the same round, and then no one wins.
+            if (!results.Contains("MATCH COMPLETE - NO WINNER"))
+            {
+                Assert.Matches(@"\[\d+: ★  \S+", results);
+                Assert.Matches("WINS? THE MATCH", results);
+            }
             Assert.Matches(@"AFK TURNS\s+0", results);
             game.Click("CONTINUE");
             Assert.DoesNotContain("MATCH RESULTS", game.Screen);
