@@ -39,8 +39,10 @@ namespace Showdown31.Tests
                 }
                 else if (Usable(screen, "DRAW DECK"))
                 {
-                    // Draw once, take the discard once, then knock whenever knocking is open.
-                    string move = !drew ? "DRAW DECK" : !took && Usable(screen, "TAKE DISCARD") ? "TAKE DISCARD" : Usable(screen, "KNOCK") ? "KNOCK" : "DRAW DECK";
+                    // Draw once, take the discard once, then knock whenever knocking is open;
+                    // the server refuses a knock on a held 31, which is drawn and discarded instead.
+                    bool knock = Usable(screen, "KNOCK") && !Regex.IsMatch(screen, @"BEST HAND: 31\b");
+                    string move = !drew ? "DRAW DECK" : !took && Usable(screen, "TAKE DISCARD") ? "TAKE DISCARD" : knock ? "KNOCK" : "DRAW DECK";
                     drew = true;
                     took |= move == "TAKE DISCARD";
                     ScreenDriver.Click(move);

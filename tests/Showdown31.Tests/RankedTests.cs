@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using System.Text.Json;
+using System.Text.RegularExpressions;
 using ShowdownServer;
 using UnityEngine;
 using Xunit;
@@ -50,7 +50,8 @@ namespace Showdown31.Tests
                 if (screen.Contains("MATCH RESULTS")) return true;
                 foreach (string button in new[] { "NEXT ROUND", "KNOCK" })
                 {
-                    if (screen.Contains(": " + button + "]")) ScreenDriver.Click(button);
+                    // A held 31 can't be knocked; the turn's timer plays it instead.
+                    if (screen.Contains(": " + button + "]") && (button != "KNOCK" || !Regex.IsMatch(screen, @"BEST HAND: 31\b"))) ScreenDriver.Click(button);
                 }
                 return false;
             }, 60f, "the match results");
