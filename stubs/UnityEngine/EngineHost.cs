@@ -31,7 +31,6 @@ namespace UnityEngine
         private static readonly HashSet<KeyCode> _pressedKeys = new HashSet<KeyCode>();
         private static readonly Dictionary<Type, MethodInfo[]> _messageMethods = new Dictionary<Type, MethodInfo[]>();
         private static string _dataPath;
-        private static string _resourcesPath;
 
         /// <summary>Set by Application.Quit().</summary>
         public static bool QuitRequested { get; set; }
@@ -53,12 +52,8 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Root folder of Resources.Load (default: Resources next to the program).</summary>
-        public static string ResourcesPath
-        {
-            get => string.IsNullOrEmpty(_resourcesPath) ? Path.Combine(AppContext.BaseDirectory, "Resources") : _resourcesPath;
-            set => _resourcesPath = value;
-        }
+        /// <summary>Root folder of Resources.Load: Resources next to the program.</summary>
+        public static string ResourcesPath => Path.Combine(AppContext.BaseDirectory, "Resources");
 
         /// <summary>Calls every [RuntimeInitializeOnLoadMethod] of the assemblies in Unity's load-type order.</summary>
         public static void Boot(params Assembly[] gameAssemblies)
