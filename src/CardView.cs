@@ -212,13 +212,16 @@ namespace Showdown31
         {
             _baseScale = Mathf.Clamp(scale, 0.6f, 1.8f);
             // While the card is dragged, hovered or inspected, the scale is not snapped; Update
-            // eases it toward the new base instead.
+            // eases it toward the new base instead. Where Update does no easing (the mobile layout,
+            // or neither hover zoom nor inspect), it is snapped.
             if (!_dragging && !ShouldPreserveInspectionScale())
                 transform.localScale = Vector3.one * _baseScale;
         }
 
         private bool ShouldPreserveInspectionScale()
         {
+            if (ShowdownMobileLayout.Enabled || (!_hoverZoomEnabled && !_inspectable))
+                return false;
             if (_hovered)
                 return true;
             if (!_inspectable)

@@ -97,6 +97,8 @@ namespace Showdown31
         private int _handledRoundNumber;
         private int _humanKnockRound = -1;
         private bool _humanWasOnHonor;
+        private LocalStatsData _matchStartStats;
+        private int _matchHighestScore;
         private bool _settingsOverlayFromGame;
         private bool _actionAnimating;
         private int _cardBackIndex;
@@ -1582,6 +1584,8 @@ namespace Showdown31
             _handledRoundNumber = 0;
             _humanKnockRound = -1;
             _humanWasOnHonor = false;
+            _matchStartStats = JsonUtility.FromJson<LocalStatsData>(JsonUtility.ToJson(_stats));
+            _matchHighestScore = 0;
             _stats.MatchesPlayed++;
             LocalStats.Save(_stats);
 
@@ -1892,6 +1896,7 @@ namespace Showdown31
             if (human != null)
             {
                 _stats.HighestScore = Mathf.Max(_stats.HighestScore, human.Score);
+                _matchHighestScore = Mathf.Max(_matchHighestScore, human.Score);
 
                 if (human.HadThirtyOne)
                 {
@@ -2431,9 +2436,9 @@ namespace Showdown31
 
         /// <summary>
         /// Escape is disabled here too. A human win adds to MatchesWon. Signed-in players also
-        /// report the match, with placement 1 for a win and otherwise the table size, at least 2.
-        /// For example a loss at a 4-player table reports 4. The highest score sent is held to 0 to
-        /// 31.
+        /// report the match, with placement 1 for a win and otherwise the table size, at least 2,
+        /// and this match's 31s, knocks, honor and best hand. For example a loss at a 4-player
+        /// table reports 4. The highest score sent is held to 0 to 31.
         /// </summary>
         private void ShowMatchResult()
         {
@@ -2451,7 +2456,7 @@ namespace Showdown31
             }
 
             if (ShowdownAccountManager.Instance != null && ShowdownAccountManager.Instance.IsSignedIn)
-        { ShowdownAccountManager.Instance.ReportUnrankedMatch(new UnrankedMatchReportRequest { match_id = System.Guid.NewGuid().ToString("N"), placement = humanWon ? 1 : Mathf.Max(2, _engine.Players.Count), player_count = _engine.Players.Count, won = humanWon, rounds_played = _engine.RoundNumber, perfect_thirty_ones = 0, knocks = 0, successful_knocks = 0, times_on_honor = 0, highest_score = Mathf.Clamp(_engine.Players[0].Score.Value, 0, 31) }); }
+        { ShowdownAccountManager.Instance.ReportUnrankedMatch(new UnrankedMatchReportRequest { match_id = System.Guid.NewGuid().ToString("N"), placement = humanWon ? 1 : Mathf.Max(2, _engine.Players.Count), player_count = _engine.Players.Count, won = humanWon, rounds_played = _engine.RoundNumber, perfect_thirty_ones = _stats.PerfectThirtyOnes - _matchStartStats.PerfectThirtyOnes, knocks = _stats.Knocks - _matchStartStats.Knocks, successful_knocks = _stats.SuccessfulKnocks - _matchStartStats.SuccessfulKnocks, times_on_honor = _stats.TimesOnHonor - _matchStartStats.TimesOnHonor, highest_score = Mathf.Clamp(_matchHighestScore, 0, 31) }); }
             Text winnerText = UIFactory.CreateText(_modalContent, "Title", humanWon ? "YOU WIN!" : (winner?.Name ?? "NO ONE") + " WINS", 57, humanWon ? UIFactory.Gold : Color.white, TextAnchor.UpperCenter, FontStyle.Bold);
             winnerText.rectTransform.offsetMin = new Vector2(30f, 640f);
             winnerText.rectTransform.offsetMax = new Vector2(-30f, -35f);
@@ -2524,12 +2529,13 @@ namespace Showdown31
 
         /// <summary>
         /// Stops every coroutine on this object, including bot turns and animations, and drops the
-        /// engine so Update schedules nothing more. The settings overlay is closed as well in case
-        /// it was open over the table.
+        /// engine so Update schedules nothing more; the toast's hide timer starts again. The
+        /// settings overlay is closed as well in case it was open over the table.
         /// </summary>
         private void ReturnToMainMenu()
         {
             StopAllCoroutines();
+            if (_toastRoutine != null) _toastRoutine = StartCoroutine(HideToastRoutine());
             _engine = null;
             _botBusy = false;
             _modalOpen = false;

@@ -299,7 +299,7 @@ namespace Showdown31
             if (_matchSpectatorText != null)
             {
                 _matchSpectatorText.text = "◉ " + spectatorCount + " WATCHING";
-                _matchSpectatorText.gameObject.SetActive(_room != null && !_room.is_ranked);
+                _matchSpectatorText.gameObject.SetActive(_room != null && !(_room.is_ranked || ShowdownModes.IsRanked(_room.game_mode)));
             }
             _deckCount.text = game.stock_count + " CARDS";
             _matchDeck.ShowBack();

@@ -79,7 +79,7 @@ namespace Showdown31
                     {
                         view.SetClickAction(true, () => SelectTeamOwnCard(captured));
                         view.ConfigureDropTargets(() => SelectTeamOwnCard(captured), SelectedTeammateDropTarget(game));
-                        ApplyTeamCardSelection(view, false);
+                        ApplyTeamCardSelection(view, string.Equals(captured, _teamPlaySelectedOwnCard, StringComparison.Ordinal));
                     }
                     else
                     {

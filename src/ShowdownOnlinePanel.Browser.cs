@@ -150,9 +150,10 @@ namespace Showdown31
             if (QuickPlayWasCancelled()) yield break;
             if (created.Success)
             {
-                _room = created.Value;
                 _quickPlaySearchOverlay?.SetStatus("TABLE READY!\nJOINING...");
                 yield return new WaitForSecondsRealtime(0.5f);
+                if (QuickPlayWasCancelled()) yield break;
+                _room = created.Value;
                 _quickPlaySearchOverlay?.Hide();
                 SetBusy(false, "QUICK PLAY TABLE CREATED");
                 ShowRoomState();

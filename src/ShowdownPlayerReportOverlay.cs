@@ -261,7 +261,8 @@ namespace Showdown31
             }
 
             // Closes the window if it is open; otherwise it clears the previous player, reason,
-            // details and status before showing, so each opening starts a fresh report.
+            // details and status before showing, so each opening starts a fresh report. A report
+            // still in flight keeps its status line until it finishes.
             if (_overlay.activeSelf)
             {
                 Close();
@@ -280,7 +281,7 @@ namespace Showdown31
             }
             if (_status != null)
             {
-                _status.text = string.Empty;
+                _status.text = _busy ? "SUBMITTING REPORT..." : string.Empty;
             }
             RefreshReasonButtons();
             RefreshPlayers();
@@ -295,7 +296,14 @@ namespace Showdown31
             {
                 _overlay.SetActive(false);
             }
-            // Clearing the busy flag here lets the next opened window submit again.
+        }
+
+        /// <summary>
+        /// Disabling the object stops a running SubmitRoutine, so its busy flag is cleared here;
+        /// closing the window leaves it set until the request in flight has finished.
+        /// </summary>
+        private void OnDisable()
+        {
             _busy = false;
         }
 

@@ -307,7 +307,8 @@ namespace Showdown31
             {
                 var placements = results
                     .Where(item => item != null)
-                    .ToDictionary(item => item.user_id ?? string.Empty, item => item.placement);
+                    .GroupBy(item => item.user_id ?? string.Empty)
+                    .ToDictionary(group => group.Key, group => group.First().placement);
                 // Bots are left out only when the room itself is flagged ranked.
                 ordered = players
                     .Where(item => !item.is_bot || !room.is_ranked)

@@ -304,9 +304,11 @@ namespace Showdown31
         {
             _busy = true;
             SetStatus("SEARCHING...");
+            string userId = _account.Profile?.id;
             OnlineApiResult<SocialSearchData> result = default;
             yield return _api.Search(_account.AccessToken, query, value => result = value);
             _busy = false;
+            if (_account.Profile?.id != userId) yield break;
             if (!result.Success) { SetStatus(result.ErrorMessage); yield break; }
             _searchResults = result.Value?.users ?? Array.Empty<SocialUser>();
             // Results get their own tab. Any later SetTab or Open clears them, so they do not come
@@ -320,6 +322,7 @@ namespace Showdown31
         {
             if (_busy || _account == null || !_account.IsSignedIn || _account.IsGuest) yield break;
             _busy = true;
+            string userId = _account.Profile?.id;
             OnlineApiResult<SocialSummary> result = default;
             yield return _api.Summary(_account.AccessToken, value => result = value);
             // The flag is cleared before the result is handled, because the action routines chain
@@ -327,6 +330,8 @@ namespace Showdown31
             // is kept in every routine below; setting it after the follow-up refresh would skip
             // that refresh.
             _busy = false;
+            // A summary fetched for an account that has changed since then is dropped.
+            if (_account.Profile?.id != userId) yield break;
             if (result.Success)
             {
                 _summary = result.Value;
@@ -696,9 +701,9 @@ namespace Showdown31
             var text = UIFactory.CreateText(row.transform, "Player", label, 16, Color.white, TextAnchor.MiddleLeft, FontStyle.Bold);
             text.rectTransform.offsetMin = new Vector2(18f, 4f);
             text.rectTransform.offsetMax = new Vector2(-500f, -4f);
-            float x = -185f;
-            // Buttons are laid out from the row centre at x = -185, stepping 155 (145 wide plus a
-            // 10 gap): -185, -30, then 125. The label's right offset of -500 keeps the text clear
+            float x = 135f;
+            // Buttons are laid out from the row centre at x = 135, stepping 155 (145 wide plus a
+            // 10 gap): 135, 290, then 445. The label's right offset of -500 keeps the text clear
             // of all three.
             if (!string.IsNullOrWhiteSpace(action1)) { var button = SmallButton(row.transform, action1, click1, inviteHighlight ? UIFactory.Accent : UIFactory.PanelSoft); UIFactory.SetCenteredRect(button.GetComponent<RectTransform>(), new Vector2(x, 0f), new Vector2(145f, 42f)); x += 155f; }
             // DECLINE or REMOVE in the second slot and BLOCK in the third are drawn in the danger
