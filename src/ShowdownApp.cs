@@ -715,9 +715,9 @@ namespace Showdown31
         {
             Image row = UIFactory.CreatePanel(parent, label + " Row", new Color(1f, 1f, 1f, 0.060f), new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), new Vector2(-455f, y - 48f), new Vector2(455f, y + 48f));
 
-            Text label2 = UIFactory.CreateText(row.transform, "Label", label, 21, UIFactory.Muted, TextAnchor.MiddleLeft, FontStyle.Bold);
-            label2.rectTransform.offsetMin = new Vector2(28f, 0f);
-            label2.rectTransform.offsetMax = new Vector2(-535f, 0f);
+            Text labelText = UIFactory.CreateText(row.transform, "Label", label, 21, UIFactory.Muted, TextAnchor.MiddleLeft, FontStyle.Bold);
+            labelText.rectTransform.offsetMin = new Vector2(28f, 0f);
+            labelText.rectTransform.offsetMax = new Vector2(-535f, 0f);
 
             Button infoButton = UIFactory.CreateButton(row.transform, "?", delegate { ShowHelpModal(helpTitle, helpBody); }, new Color32(42, 58, 76, 255), new Vector2(42f, 42f));
             RectTransform infoRect = infoButton.GetComponent<RectTransform>();
@@ -1404,8 +1404,7 @@ namespace Showdown31
             CardBackReference displayed = backs[_cardBackIndex];
             bool unlocked = CardBackProgression.IsUnlocked(backs[_cardBackIndex], _cardBackIndex, GetProgressStats());
             bool selected = displayed.Key == ShowdownVisuals.SelectedCardBackKey;
-            LocalStatsData progressStats = GetProgressStats();
-            CardBackProgression.GetProgress(displayed, _cardBackIndex, progressStats, out int current, out int target);
+            CardBackProgression.GetProgress(displayed, _cardBackIndex, GetProgressStats(), out int current, out int target);
             // A challenge with no target counts as complete. For example 3 of 10 fills 0.3 of the
             // bar.
             float progress = target <= 0 ? 1f : Mathf.Clamp01((float)current / target);
@@ -2603,8 +2602,7 @@ namespace Showdown31
                 _mainPanel.transform.SetAsLastSibling();
             }
 
-            bool showAccount = target == _mainPanel;
-            ShowdownAccountOverlay.Instance?.SetButtonVisible(showAccount);
+            ShowdownAccountOverlay.Instance?.SetButtonVisible(isMainMenu);
         }
 
         private void OpenStatsPanel()
