@@ -251,11 +251,11 @@ namespace Showdown31
             }
 
             // When the target is the browser the header root is turned off, and for every other
-            // screen it is turned on. activeSelf == showBackButton is true exactly when the
+            // screen it is turned on. activeSelf == isBrowser is true exactly when the
             // current state is the opposite of that.
-            bool showBackButton = screen == _browserRoot;
-            if (_headerRoot != null && _headerRoot.activeSelf == showBackButton)
-                _headerRoot.SetActive(!showBackButton);
+            bool isBrowser = screen == _browserRoot;
+            if (_headerRoot != null && _headerRoot.activeSelf == isBrowser)
+                _headerRoot.SetActive(!isBrowser);
 
             if (_headerSettingsButton != null)
             {

@@ -88,25 +88,25 @@ namespace Showdown31
         /// </summary>
         private Button CreateBrowserHotspot(Transform parent, string name, Vector2 position, Vector2 size, System.Action action)
         {
-            GameObject gameObject = new GameObject(
+            GameObject hotspotObject = new GameObject(
                 name,
                 typeof(RectTransform),
                 typeof(Image),
                 typeof(Button),
                 typeof(ShowdownArtworkHotspotFeedback));
-            RectTransform rect = gameObject.GetComponent<RectTransform>();
+            RectTransform rect = hotspotObject.GetComponent<RectTransform>();
             rect.SetParent(parent, false);
             UIFactory.SetCenteredRect(rect, position, size);
-            Image image = gameObject.GetComponent<Image>();
+            Image image = hotspotObject.GetComponent<Image>();
             // An alpha of 0.001 keeps the area effectively invisible. Because `raycastTarget`
             // stays on, it still receives clicks.
             image.color = new Color(0.10f, 0.95f, 0.62f, 0.001f);
             image.raycastTarget = true;
-            Button button = gameObject.GetComponent<Button>();
+            Button button = hotspotObject.GetComponent<Button>();
             button.transition = Selectable.Transition.None;
             // With navigation off, keyboard or gamepad movement never lands on the hotspot.
             button.navigation = new Navigation { mode = Navigation.Mode.None };
-            gameObject.GetComponent<ShowdownArtworkHotspotFeedback>().Configure(
+            hotspotObject.GetComponent<ShowdownArtworkHotspotFeedback>().Configure(
                 new Color(1f, 0.83f, 0.35f, 0.001f),
                 new Color(1f, 0.83f, 0.35f, 0.055f),
                 new Color(0.01f, 0.08f, 0.05f, 0.3f),
@@ -132,21 +132,21 @@ namespace Showdown31
         /// </summary>
         private Button CreateBrowserArtworkButton(Transform parent, string name, string artPath, Vector2 position, Vector2 size, System.Action action)
         {
-            GameObject gameObject = new GameObject(name, typeof(RectTransform), typeof(Image), typeof(Button));
-            RectTransform rect = gameObject.GetComponent<RectTransform>();
+            GameObject buttonObject = new GameObject(name, typeof(RectTransform), typeof(Image), typeof(Button));
+            RectTransform rect = buttonObject.GetComponent<RectTransform>();
             rect.SetParent(parent, false);
             UIFactory.SetCenteredRect(rect, position, size);
-            Image image = gameObject.GetComponent<Image>();
+            Image image = buttonObject.GetComponent<Image>();
             image.sprite = ShowdownRankedArt.Load(artPath);
             image.color = Color.white;
             image.preserveAspect = true;
             image.raycastTarget = true;
-            Button button = gameObject.GetComponent<Button>();
+            Button button = buttonObject.GetComponent<Button>();
             button.targetGraphic = image;
             // The colour transition is turned off because hover feedback comes from the added
             // `ShowdownArtworkButtonHover` component.
             button.transition = Selectable.Transition.None;
-            gameObject.AddComponent<ShowdownArtworkButtonHover>();
+            buttonObject.AddComponent<ShowdownArtworkButtonHover>();
             button.onClick.AddListener(() =>
             {
                 ShowdownAudioManager.Instance?.PlayClick();
@@ -376,7 +376,7 @@ namespace Showdown31
             Scrollbar scrollbar = scrollbarTrack.gameObject.AddComponent<Scrollbar>();
             scrollbar.direction = Scrollbar.Direction.BottomToTop;
             // The handle fills a sliding area inset 2 px inside the 12 px track.
-            Image handleSlidingArea = UIFactory.CreatePanel(
+            Image handle = UIFactory.CreatePanel(
                 UIFactory.CreateRect(
                     scrollbarTrack.transform,
                     "Sliding Area",
@@ -390,9 +390,9 @@ namespace Showdown31
                 Vector2.one,
                 Vector2.zero,
                 Vector2.zero);
-            handleSlidingArea.raycastTarget = true;
-            scrollbar.handleRect = handleSlidingArea.rectTransform;
-            scrollbar.targetGraphic = handleSlidingArea;
+            handle.raycastTarget = true;
+            scrollbar.handleRect = handle.rectTransform;
+            scrollbar.targetGraphic = handle;
             // The handle's size is the visible fraction of the content, so 650 / 980 ≈ 0.66. `Max`
             // caps it at 1 when the content is shorter than the viewport.
             scrollbar.size = Mathf.Clamp01(viewportSize.y / Mathf.Max(viewportSize.y, contentHeight));
@@ -420,11 +420,11 @@ namespace Showdown31
                 new Vector2(-390f, y - 32f),
                 new Vector2(390f, y + 32f));
 
-            Text name = UIFactory.CreateText(row.transform, "Label", label, 20, UIFactory.Muted, TextAnchor.MiddleLeft, FontStyle.Bold);
-            name.rectTransform.offsetMin = new Vector2(22f, 0f);
+            Text labelText = UIFactory.CreateText(row.transform, "Label", label, 20, UIFactory.Muted, TextAnchor.MiddleLeft, FontStyle.Bold);
+            labelText.rectTransform.offsetMin = new Vector2(22f, 0f);
             // The label starts 22 px in and stops 470 px short of the right edge, leaving that
             // right part of the row for the value and the buttons.
-            name.rectTransform.offsetMax = new Vector2(-470f, 0f);
+            labelText.rectTransform.offsetMax = new Vector2(-470f, 0f);
             value = UIFactory.CreateText(row.transform, "Value", string.Empty, 22, Color.white, TextAnchor.MiddleCenter, FontStyle.Bold);
             value.rectTransform.offsetMin = new Vector2(305f, 0f);
             // The value occupies x 305 to 620 of the 780 px row. Overflow is allowed, so a long
@@ -464,17 +464,17 @@ namespace Showdown31
             Sprite table = ShowdownVisuals.TableBackground;
             // When `TableBackground` is null, a solid green image of the same size stands in for
             // the table art.
-            Image banner = UIFactory.CreateSpriteImage(
+            Image tableImage = UIFactory.CreateSpriteImage(
                 panel.transform, "Lobby Table", table,
                 table != null ? Color.white : (Color)new Color32(5, 46, 34, 255),
                 new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f),
                 Vector2.zero, Vector2.zero, false);
-            UIFactory.SetCenteredRect(banner.rectTransform, new Vector2(0f, -25f), new Vector2(1690f, 845f));
+            UIFactory.SetCenteredRect(tableImage.rectTransform, new Vector2(0f, -25f), new Vector2(1690f, 845f));
             // The table and its tint do not catch raycasts, so clicks reach the seats and buttons.
-            banner.raycastTarget = false;
+            tableImage.raycastTarget = false;
 
             Image tableTint = UIFactory.CreatePanel(
-                banner.transform, "Lobby Tint", new Color(0.01f, 0.12f, 0.09f, 0.24f),
+                tableImage.transform, "Lobby Tint", new Color(0.01f, 0.12f, 0.09f, 0.24f),
                 Vector2.zero, Vector2.one, new Vector2(12f, 12f), new Vector2(-12f, -12f));
             tableTint.raycastTarget = false;
 
@@ -515,7 +515,7 @@ namespace Showdown31
 
             // The seat map is a child of the table image, so seats move with the table. All ten
             // seats, indices 0 to 9, are built once up front.
-            _memberListRoot = UIFactory.CreateRect(banner.transform, "Seat Map", Vector2.zero, Vector2.one, new Vector2(25f, 40f), new Vector2(-25f, -25f));
+            _memberListRoot = UIFactory.CreateRect(tableImage.transform, "Seat Map", Vector2.zero, Vector2.one, new Vector2(25f, 40f), new Vector2(-25f, -25f));
             for (int i = 0; i < 10; i++)
             {
                 BuildLobbySeat(_memberListRoot, i);

@@ -226,7 +226,7 @@ namespace Showdown31
                 var go = new GameObject("Turn Timer " + names[i], typeof(RectTransform), typeof(CanvasRenderer), typeof(Image));
                 go.transform.SetParent(parent, false);
                 var image = go.GetComponent<Image>();
-                image.color = new Color32(255, 193, 67, 255);
+                image.color = UIFactory.Gold;
                 // Decoration only, so it never blocks clicks on the seat or hand under it.
                 image.raycastTarget = false;
                 bars[i] = image;
