@@ -345,9 +345,9 @@ namespace Showdown31
             {
                 if (game.winner_team_id > 0 && game.players != null)
                 {
-                    OnlineGamePlayer winner = game.players.FirstOrDefault(item =>
+                    OnlineGamePlayer seatPlayer = game.players.FirstOrDefault(item =>
                         item.seat == seat);
-                    won = winner != null && winner.team_id == game.winner_team_id;
+                    won = seatPlayer != null && seatPlayer.team_id == game.winner_team_id;
                 }
                 else
                 {

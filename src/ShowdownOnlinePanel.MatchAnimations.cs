@@ -404,7 +404,7 @@ namespace Showdown31 {
       }
       var recordedActions = game.recent_actions ?? Array.Empty<OnlineGameAction>();
       var hasRecordedActionHistory = game.action_seq > 0 || recordedActions.Length > 0;
-      var me = _account.Profile?.id;
+      var myUserId = _account.Profile?.id;
       // Only the first qualifying new action starts a coroutine. The mark also advances past every
       // action examined before it, so the local player's own actions, knocks and seats without a
       // target are consumed without animation. Later actions stay above the mark for a later call.
@@ -413,7 +413,7 @@ namespace Showdown31 {
         .OrderBy(action => action.sequence)) {
         _lastAnimatedActionSequence = action.sequence;
         var actor = game.players.FirstOrDefault(player => player.seat == action.seat);
-        var actorIsMe = actor != null && !actor.is_bot && string.Equals(actor.user_id, me, StringComparison.Ordinal);
+        var actorIsMe = actor != null && !actor.is_bot && string.Equals(actor.user_id, myUserId, StringComparison.Ordinal);
         // "knock" moves the round into final_turns and is not a card transfer.
         var isRoundTransitionAction = string.Equals(action.action, "knock", StringComparison.OrdinalIgnoreCase);
         if (actorIsMe || isRoundTransitionAction || !_matchTargetsBySeat.TryGetValue(action.seat, out var actionTarget)) {
@@ -467,8 +467,7 @@ namespace Showdown31 {
         return false;
       }
 
-      var me2 = _account.Profile?.id;
-      if (!actingPlayer.is_bot && string.Equals(actingPlayer.user_id, me2, StringComparison.Ordinal)) {
+      if (!actingPlayer.is_bot && string.Equals(actingPlayer.user_id, myUserId, StringComparison.Ordinal)) {
         return false;  // Do not replay our card over our locally rendered hand.
       }
       if (!_matchTargetsBySeat.TryGetValue(actingPlayer.seat, out var target)) {
@@ -675,14 +674,14 @@ namespace Showdown31 {
       if (action == "discard") {
         source = sourceView != null ? sourceView.RectTransform : _matchHandRoot;
         destination = _matchDiscard.RectTransform;
-        if (OnlineCardCodec.TryParse(card, out var card31)) {
-          preview = card31;
+        if (OnlineCardCodec.TryParse(card, out var discardCard)) {
+          preview = discardCard;
         }
       } else if (action == "take_discard") {
         source = _matchDiscard.RectTransform;
         destination = _matchHandRoot;
-        if (OnlineCardCodec.TryParse(_room.game.face_up_card, out var preview31)) {
-          preview = preview31;
+        if (OnlineCardCodec.TryParse(_room.game.face_up_card, out var faceUpCard)) {
+          preview = faceUpCard;
         }
       } else {
         source = _matchDeck.RectTransform;
@@ -776,9 +775,9 @@ namespace Showdown31 {
       _teamPlaySelectedOwnCard = string.Empty;
       _teamPlaySelectedTargetCardIndex = -1;
       _teamPlayMode = "swap";
-      var firstTarget = ActiveTeamPlayTargets(game);
+      var targets = ActiveTeamPlayTargets(game);
       // The target defaults to the teammate in the lowest seat.
-      _teamPlayTargetMemberId = firstTarget.Length > 0 ? firstTarget[0].member_id : string.Empty;
+      _teamPlayTargetMemberId = targets.Length > 0 ? targets[0].member_id : string.Empty;
       if (_teamPlayPanel != null) {
         _teamPlayPanel.SetActive(false);
       }

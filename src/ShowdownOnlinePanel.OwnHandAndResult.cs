@@ -73,9 +73,8 @@ namespace Showdown31
                     // Team selection takes precedence over discarding. Clicking the card or
                     // dropping it on the selected teammate's target both call SelectTeamOwnCard
                     // with this token.
-                    bool selectableForTeam = canSelectTeamCard;
-                    view.ShowCard(card, normalCardsActive || selectableForTeam);
-                    if (selectableForTeam)
+                    view.ShowCard(card, normalCardsActive || canSelectTeamCard);
+                    if (canSelectTeamCard)
                     {
                         view.SetClickAction(true, () => SelectTeamOwnCard(captured));
                         view.ConfigureDropTargets(() => SelectTeamOwnCard(captured), SelectedTeammateDropTarget(game));
@@ -157,7 +156,7 @@ namespace Showdown31
             bool mine = IsMyTurn(game);
             // Drawing needs my turn in the draw stage of an active phase, with no request or
             // animation running.
-            bool draw = !_busy && !_matchActionAnimating && mine && game.stage == "draw" && (game.phase == "playing" || game.phase == "final_turns");
+            bool drawEnabled = !_busy && !_matchActionAnimating && mine && game.stage == "draw" && (game.phase == "playing" || game.phase == "final_turns");
             bool activePlay = game.phase == "playing" || game.phase == "final_turns";
             // Draw, take and knock stay visible throughout active play and are only greyed out
             // when unusable.
@@ -184,12 +183,11 @@ namespace Showdown31
                     teamText.text = _teamPlayArmed ? "CANCEL TEAM PLAY" : "TEAM PLAY";
                 }
             }
-            bool drawEnabled = draw;
             // Taking the discard also needs a face-up card that is not blank.
-            bool pickupEnabled = draw && !string.IsNullOrWhiteSpace(game.face_up_card);
+            bool pickupEnabled = drawEnabled && !string.IsNullOrWhiteSpace(game.face_up_card);
             // Knocking is limited to the playing phase, so it is unavailable in final_turns and
             // while team play is armed.
-            bool knockEnabled = draw && ! _teamPlayArmed && game.phase == "playing";
+            bool knockEnabled = drawEnabled && ! _teamPlayArmed && game.phase == "playing";
             SetActionButtonState(_drawButton, drawEnabled, UIFactory.Accent);
             SetActionButtonState(_takeButton, pickupEnabled, new Color32(48, 122, 205, 255));
             SetActionButtonState(_knockButton, knockEnabled, UIFactory.Danger);
@@ -394,8 +392,7 @@ namespace Showdown31
                     int[] winningTeams = game.result.winner_team_ids != null && game.result.winner_team_ids.Length > 0
                         ? game.result.winner_team_ids
                         : game.result.team_totals.Where(item => item.total_score == highestTeamTotal).Select(item => item.team_id).ToArray();
-                    var me2 = FindMatchMe(game);
-                    iWon = me2 != null && winningTeams.Contains(me2.team_id);
+                    iWon = me != null && winningTeams.Contains(me.team_id);
                     string winner = string.Join(" / ", winningTeams.Select(teamId => "TEAM " + TeamLabel(teamId)));
                     var totalsLine = string.Join("  •  ", game.result.team_totals.OrderBy(item => item.team_id).Select(item => "TEAM " + TeamLabel(item.team_id) + ": " + item.total_score));
                     headline = iWon ? "<size=36><color=#43E0A4><b>" + winner + " WINS THE ROUND!</b></color></size>" : "<size=32><color=#FFC143><b>" + winner + " WINS THE ROUND</b></color></size>";

@@ -60,7 +60,7 @@ public sealed partial class ShowdownOnlinePanel : MonoBehaviour
     /// </summary>
     private static string GetOptionalRoomValue(OnlineRoomSummary room, params string[] memberNames)
     {
-        var source = room as object;
+        object source = room;
         if (source == null || memberNames == null) return string.Empty;
         var type = source.GetType();
         foreach (var name in memberNames)
@@ -556,8 +556,8 @@ public sealed partial class ShowdownOnlinePanel : MonoBehaviour
         // `activeTeams` tries, the request still goes to the last team reached.
         for (var offset = 0; offset < activeTeams; offset++)
         {
-            var candidate = members.Count(member => member != null && !member.is_spectator && member.member_id != me.member_id && member.team_id == nextTeam);
-            if (candidate < teamSize) break;
+            var occupiedCount = members.Count(member => member != null && !member.is_spectator && member.member_id != me.member_id && member.team_id == nextTeam);
+            if (occupiedCount < teamSize) break;
             nextTeam = (nextTeam % activeTeams) + 1;
         }
         StartCoroutine(RoomRequestRoutine(callback => _api.SetTeam(_account.AccessToken, _room.code, nextTeam, callback), "TEAM CHANGED"));

@@ -19,7 +19,7 @@ namespace Showdown31
     public sealed partial class ShowdownOnlinePanel : MonoBehaviour
     {
         /// <summary>
-        /// Starts at -1; nothing in this file reads or changes it.
+        /// Room version for which the profile was last refreshed after match_over; starts at -1.
         /// </summary>
         private int _profileRefreshVersion = -1;
         private int _lastServerPingMs = -1;
