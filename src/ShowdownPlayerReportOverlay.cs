@@ -17,8 +17,7 @@ using UnityEngine.UI;
 namespace Showdown31
 {
     /// <summary>
-    /// Lightweight in-game player reporting. Keep the existing class/file names so
-    /// the stable online integration does not need to change its call sites.
+    /// Lightweight in-game player reporting.
     /// </summary>
     public sealed class ShowdownPlayerReportOverlay : MonoBehaviour
     {

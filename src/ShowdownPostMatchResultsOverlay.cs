@@ -79,15 +79,15 @@ namespace Showdown31
             _account = ShowdownAccountManager.EnsureExists();
 
             // Anchors zero to one with zero offsets stretch the backdrop over the whole root.
-            var image = UIFactory.CreatePanel(root, "Post Match Results Backdrop", new Color(0f, 0f, 0f, 0.84f), Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero);
-            _overlay = image.gameObject;
-            _canvasGroup = image.gameObject.AddComponent<CanvasGroup>();
+            var backdrop = UIFactory.CreatePanel(root, "Post Match Results Backdrop", new Color(0f, 0f, 0f, 0.84f), Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero);
+            _overlay = backdrop.gameObject;
+            _canvasGroup = backdrop.gameObject.AddComponent<CanvasGroup>();
             _canvasGroup.alpha = 0f;
             // A raycast target on the full-screen backdrop catches clicks, so UI beneath the
             // overlay cannot be used while it is open.
-            image.raycastTarget = true;
+            backdrop.raycastTarget = true;
 
-            var card = UIFactory.CreatePanel(image.transform, "Post Match Results", new Color32(11, 23, 28, 252), new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, Vector2.zero);
+            var card = UIFactory.CreatePanel(backdrop.transform, "Post Match Results", new Color32(11, 23, 28, 252), new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, Vector2.zero);
             UIFactory.SetCenteredRect(card.rectTransform, Vector2.zero, new Vector2(1580f, 870f));
             var glow = card.gameObject.AddComponent<Outline>();
             glow.effectColor = new Color32(44, 224, 162, 105);
@@ -107,8 +107,8 @@ namespace Showdown31
             BuildRanked(card.transform);
 
             // Continue is the only control that closes the overlay before the phase changes.
-            var cont = UIFactory.CreateButton(card.transform, "CONTINUE", Dismiss, UIFactory.Accent, new Vector2(250f, 56f));
-            UIFactory.SetCenteredRect(cont.GetComponent<RectTransform>(), new Vector2(0f, -392f), new Vector2(250f, 56f));
+            var continueButton = UIFactory.CreateButton(card.transform, "CONTINUE", Dismiss, UIFactory.Accent, new Vector2(250f, 56f));
+            UIFactory.SetCenteredRect(continueButton.GetComponent<RectTransform>(), new Vector2(0f, -392f), new Vector2(250f, 56f));
 
             _overlay.SetActive(false);
         }
@@ -257,7 +257,7 @@ namespace Showdown31
             _overlay.transform.SetAsLastSibling();
             _canvasGroup.alpha = 0f;
             var me = FindLocalPlayer(room, game);
-            var ranked = FindRankedResult(game, me);
+            var rankedResult = FindRankedResult(game, me);
             var teams = ShowdownModes.IsTeams(room.game_mode);
             // A match counts as ranked if either the room flag or the game mode says so.
             var isRanked = room.is_ranked || ShowdownModes.IsRanked(room.game_mode);
@@ -286,9 +286,9 @@ namespace Showdown31
             // The ranked panel is rendered in its before-match state; AnimateOpen then moves it to
             // the after-match state.
             RenderStandings(room, game);
-            RenderStats(me, ranked, game, teams, localWinner);
-            RenderRankedPanel(isRanked, ranked);
-            _animationRoutine = StartCoroutine(AnimateOpen(ranked));
+            RenderStats(me, rankedResult, game, teams, localWinner);
+            RenderRankedPanel(isRanked, rankedResult);
+            _animationRoutine = StartCoroutine(AnimateOpen(rankedResult));
         }
 
         /// <summary>

@@ -349,10 +349,10 @@ namespace Showdown31
         private void RefreshParty()
         {
             SocialParty party = ShowdownSocialOverlay.Instance != null ? ShowdownSocialOverlay.Instance.CurrentParty : null;
-            int members = party?.members != null ? party.members.Length : 0;
-            _partyText.text = party == null || string.IsNullOrEmpty(party.party_id) || members <= 1
+            int memberCount = party?.members != null ? party.members.Length : 0;
+            _partyText.text = party == null || string.IsNullOrEmpty(party.party_id) || memberCount <= 1
                 ? "PARTY: SOLO"
-                : "PARTY: " + members + " PLAYERS QUEUE TOGETHER";
+                : "PARTY: " + memberCount + " PLAYERS QUEUE TOGETHER";
         }
 
         private void SetStatus(string message)
