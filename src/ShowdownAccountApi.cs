@@ -26,11 +26,11 @@ namespace Showdown31
         public IEnumerator GetProfile(string token, Action<AccountApiResult<ShowdownAccountProfile>> done)
         { return Send<ShowdownAccountProfile>("GET","/account/me",null,token,done,p=>p!=null&&!string.IsNullOrEmpty(p.id)); }
         public IEnumerator Logout(string token, Action<AccountApiResult<bool>> done)
-        { return Simple("/auth/logout", new EmptyRequest(), token, done); }
+        { return SendSimple("/auth/logout", new EmptyRequest(), token, done); }
         public IEnumerator LinkEos(string token, string productUserId, string deviceLabel, Action<AccountApiResult<bool>> done)
-        { return Simple("/account/link-eos", new EosLinkRequest {product_user_id=productUserId,device_label=deviceLabel}, token, done); }
+        { return SendSimple("/account/link-eos", new EosLinkRequest {product_user_id=productUserId,device_label=deviceLabel}, token, done); }
         public IEnumerator ReportUnranked(string token, UnrankedMatchReportRequest report, Action<AccountApiResult<bool>> done)
-        { return Simple("/stats/report-unranked", report, token, done); }
+        { return SendSimple("/stats/report-unranked", report, token, done); }
         public IEnumerator Security(string token, Action<AccountApiResult<AccountSecurityStatus>> done)
         { return Send<AccountSecurityStatus>("GET","/account/security",null,token,done,x=>x!=null); }
         public IEnumerator ForgotPassword(string username, Action<AccountApiResult<AccountChallenge>> done)
@@ -54,7 +54,7 @@ namespace Showdown31
         /// Runs Send with no validator and turns the result into a bool. Success is both the flag
         /// and the value, so a failure carries false with the error code and message kept.
         /// </summary>
-        private IEnumerator Simple(string path, object body, string token, Action<AccountApiResult<bool>> done)
+        private IEnumerator SendSimple(string path, object body, string token, Action<AccountApiResult<bool>> done)
         {
             AccountApiResult<EmptyRequest> result=default;
             yield return Send<EmptyRequest>("POST",path,JsonUtility.ToJson(body),token,r=>result=r,null);
@@ -192,7 +192,7 @@ namespace Showdown31
                 throw new InvalidOperationException("A verified HTTPS API endpoint is required.");
             return value;
         }
-        public string ApiBaseUrl="https://api.accounts-service.example/v1";
+        public string ApiBaseUrl=ProductionUrl;
         /// <summary>
         /// Min only limits what the inspector accepts. Code can still set a lower value.
         /// </summary>
